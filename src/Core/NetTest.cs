@@ -39,7 +39,7 @@ namespace ZeroDrag.Core
         }
 
         // Connection setup time to the HTTPS port, not ICMP.
-        public static async Task<PingResult> PingAsync(Region r, int count, CancellationToken ct)
+        public static async Task<PingResult> PingAsync(Region r, int count, CancellationToken ct = default)
         {
             PingResult res = new PingResult { Region = r };
             IPAddress ip;
@@ -136,7 +136,7 @@ namespace ZeroDrag.Core
         };
         static readonly Random Rng = new Random();
 
-        public static async Task<DnsResult> TimeDnsAsync(string name, IPAddress server, DnsChoice choice, CancellationToken ct)
+        public static async Task<DnsResult> TimeDnsAsync(string name, IPAddress server, DnsChoice choice = null, CancellationToken ct = default)
         {
             DnsResult res = new DnsResult { Name = name, Server = server.ToString(), Choice = choice };
             List<double> times = new List<double>();

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace ZeroDrag.Core
+{
+    public sealed class FpsResult
+    {
+        public double AvgFps, Low1, Low01;
+        public int Frames;
+    }
+}

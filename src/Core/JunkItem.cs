@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace ZeroDrag.Core
+{
+    public sealed class JunkItem
+    {
+        public string Id;
+    }
+}

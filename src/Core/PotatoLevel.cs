@@ -1,0 +1,5 @@
+namespace ZeroDrag.Core
+{
+    // The indexes of Potato.Names.
+    public enum PotatoLevel { Off, Light, Medium, Full }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace ZeroDrag.Core
+{
+    public sealed class StartupItem
+    {
+        public bool Enabled;
+        public string Name, Publisher, Location;
+    }
+}

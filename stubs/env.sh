@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Runs a command with the stand-ins in place: Windows' tools on PATH, the driver and user32
+# stand-ins on LD_LIBRARY_PATH, the website and DNS stand-ins started on 127.0.0.1 (and stopped
+# after), ZERODRAG_API and ZERODRAG_DNS pointing the program at them.
+set -uo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+export ZD_STUBS_STATE=${ZD_STUBS_STATE:-/tmp/zerodrag-stubs}
+mkdir -p "$ZD_STUBS_STATE"
+export PATH="$here/bin:$PATH"
+export LD_LIBRARY_PATH="$here/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export MONO_IOMAP=all
+pids=()
+start() { # name, then the server's arguments
+  mono "$here/out/Tools.exe" "$@" >"$ZD_STUBS_STATE/$1.log" 2>&1 & pids+=($!)
+}
+# servers are added here by the issues that bring them
+trap 'for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done' EXIT
+"$@"
