@@ -10,6 +10,7 @@ namespace ZeroDrag
         public static void Main(string[] args)
         {
             if (args.Contains("--selftest")) { SelfTest.Run(args); return; }
+            Gui.Run();
         }
     }
 }
