@@ -6,6 +6,16 @@ namespace ZeroDrag.Core
 {
     public static class Autostart
     {
-        public static bool IsSet => throw new NotImplementedException();
+        const string TaskName = "ZeroDrag";
+
+        // schtasks /Query exits 0 only when the task exists.
+        public static bool IsSet
+        {
+            get
+            {
+                try { return Shell.Run(Shell.Sys("schtasks.exe"), "/Query /TN \"" + TaskName + "\"", 15000).Ok; }
+                catch (Exception e) { Log.Error("Autostart", e); return false; }
+            }
+        }
     }
 }
