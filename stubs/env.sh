@@ -14,5 +14,7 @@ start() { # name, then the server's arguments
   mono "$here/out/Tools.exe" "$@" >"$ZD_STUBS_STATE/$1.log" 2>&1 & pids+=($!)
 }
 # servers are added here by the issues that bring them
+rm -f "$ZD_STUBS_STATE/DnsServer.log"; start DnsServer "$here/dns-hosts.txt" 127.0.0.1; export ZERODRAG_DNS=127.0.0.1
+for i in {1..50}; do grep -qs listening "$ZD_STUBS_STATE/DnsServer.log" && break; sleep 0.1; done
 trap 'for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done' EXIT
 "$@"

@@ -135,6 +135,8 @@ namespace ZeroDrag.Core
             "twitch.tv", "tiktok.com", "riotgames.com", "ea.com", "microsoft.com", "xbox.com",
         };
         static readonly Random Rng = new Random();
+        // The server the timing asks instead of the provider's: set with the ZERODRAG_DNS environment variable (an address).
+        static IPAddress DnsOverride => IPAddress.TryParse(Environment.GetEnvironmentVariable("ZERODRAG_DNS")?.Trim(), out IPAddress a) ? a : null;
 
         public static async Task<DnsResult> TimeDnsAsync(string name, IPAddress server, DnsChoice choice = null, CancellationToken ct = default)
         {
@@ -147,7 +149,7 @@ namespace ZeroDrag.Core
                 {
                     ct.ThrowIfCancellationRequested();
                     res.Asked++;
-                    double? t = await QueryAsync(server, h, 1000);
+                    double? t = await QueryAsync(DnsOverride ?? server, h, 1000);
                     if (t != null) times.Add(t.Value);
                     await Task.Delay(40, ct);
                 }
