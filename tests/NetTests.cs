@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using Xunit;
+using ZeroDrag.Core;
+
+namespace ZeroDrag.Tests
+{
+    // Runs under stubs/env.sh: netsh and ipconfig stand-ins on PATH, the DNS stand-in on ZERODRAG_DNS.
+    public class NetTests : IDisposable
+    {
+        readonly string key = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + NetTest.InternetAdapters().First().Id;
+        readonly string backup = Path.Combine(Paths.Folder, "dns-backup.json");
+
+        public NetTests() { Dispose(); }
+        public void Dispose()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(key, false);
+            File.Delete(backup);
+        }
+
+        string NameServer() { using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key)) return k?.GetValue("NameServer") as string; }
+
+        [Fact]
+        public void Switch_sets_the_adapters_dns_through_netsh_and_Undo_puts_back_automatic()
+        {
+            Assert.Null(NetTest.Switch(NetTest.Providers[2]));
+            Assert.Equal("9.9.9.9,149.112.112.112", NameServer());
+            Assert.True(NetTest.HasBackup);
+            Assert.Equal("Quad9", NetTest.SwitchedTo);
+
+            Assert.Null(NetTest.Undo());
+            Assert.Equal("", NameServer());
+            Assert.False(NetTest.HasBackup);
+        }
+
+        [Fact]
+        public void A_second_switch_keeps_the_first_backup_and_Undo_puts_back_the_adapters_own_list()
+        {
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key)) k.SetValue("NameServer", "192.0.2.53,192.0.2.54");
+            Assert.Null(NetTest.Switch(NetTest.Providers[0]));
+            Assert.Null(NetTest.Switch(NetTest.Providers[1]));
+            Assert.Equal("8.8.8.8,8.8.4.4", NameServer());
+            Assert.Equal("Google", NetTest.SwitchedTo);
+
+            Assert.Null(NetTest.Undo());
+            Assert.Equal("192.0.2.53,192.0.2.54", NameServer());
+        }
+
+        [Fact]
+        public void A_failing_netsh_keeps_the_backup_for_another_Undo()
+        {
+            Assert.Null(NetTest.Switch(NetTest.Providers[2]));
+            string dir = Path.Combine(Path.GetTempPath(), "zd-netsh-" + Guid.NewGuid().ToString("N")), path = Environment.GetEnvironmentVariable("PATH");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "netsh.exe"), "#!/bin/sh\necho 'The requested operation requires elevation (Run as administrator).'\nexit 1\n");
+            Shell.Run("chmod", "+x " + Path.Combine(dir, "netsh.exe"), 5000);
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try { Assert.Contains("requires elevation", NetTest.Undo()); }
+            finally { Environment.SetEnvironmentVariable("PATH", path); Directory.Delete(dir, true); }
+            Assert.True(NetTest.HasBackup);
+            Assert.Equal("9.9.9.9,149.112.112.112", NameServer());
+
+            Assert.Null(NetTest.Undo());
+            Assert.False(NetTest.HasBackup);
+        }
+
+        [Fact]
+        public async Task QueryAsync_counts_an_answer_and_NXDOMAIN_but_not_SERVFAIL()
+        {
+            IPAddress dns = IPAddress.Parse(Environment.GetEnvironmentVariable("ZERODRAG_DNS"));
+            Assert.NotNull(await NetTest.QueryAsync(dns, "google.com", 1000));
+            Assert.NotNull(await NetTest.QueryAsync(dns, "nowhere.test", 1000));
+            Assert.Null(await NetTest.QueryAsync(dns, "broken.test", 1000));
+        }
+
+        [Fact]
+        public async Task TimeDnsAsync_asks_ZERODRAG_DNS_and_works_only_with_half_the_answers()
+        {
+            IPAddress provider = IPAddress.Parse("198.51.100.1"); // documentation address: never reached
+            NetTest.DnsResult r = await NetTest.TimeDnsAsync("Test", provider);
+            Assert.Equal("198.51.100.1", r.Server);
+            Assert.Equal(24, r.Asked);
+            Assert.Equal(24, r.Answered);
+            Assert.True(r.Works);
+            Assert.InRange(r.Median, 0.001, 1000);
+
+            string dns = Environment.GetEnvironmentVariable("ZERODRAG_DNS");
+            Environment.SetEnvironmentVariable("ZERODRAG_DNS", "127.0.0.9"); // nothing listens there
+            try { r = await NetTest.TimeDnsAsync("Test", provider); }
+            finally { Environment.SetEnvironmentVariable("ZERODRAG_DNS", dns); }
+            Assert.Equal(0, r.Answered);
+            Assert.False(r.Works);
+            Assert.Equal(0, r.Median);
+
+            Assert.True(new NetTest.DnsResult { Asked = 24, Answered = 12 }.Works);
+            Assert.False(new NetTest.DnsResult { Asked = 24, Answered = 11 }.Works);
+        }
+
+        [Fact]
+        public async Task PingAsync_times_a_listening_region_and_loses_a_refused_one()
+        {
+            NetTest.Region local = new NetTest.Region { Name = "Local", Host = "127.0.0.1" };
+            TcpListener l = new TcpListener(IPAddress.Loopback, 443);
+            l.Start();
+            NetTest.PingResult p;
+            try { p = await NetTest.PingAsync(local, 4); }
+            finally { l.Stop(); }
+            Assert.Equal(4, p.Sent);
+            Assert.Equal(4, p.Got);
+            Assert.True(p.Reached);
+            Assert.InRange(p.Best, 0.0001, p.Avg);
+            // Mean gap between samples: at most the spread, which is at most 4 x (avg - best).
+            Assert.InRange(p.Jitter, 0, 4 * (p.Avg - p.Best) + 1e-9);
+
+            p = await NetTest.PingAsync(local, 4);
+            Assert.Equal(4, p.Sent);
+            Assert.False(p.Reached);
+            Assert.Equal(100, p.LostPercent);
+        }
+    }
+}
