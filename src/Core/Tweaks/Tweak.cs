@@ -16,7 +16,23 @@ namespace ZeroDrag.Core.Tweaks
         public bool? On;
         public bool Busy;
         public string Note;
-        public bool? Detect(Bag saved) => throw new NotImplementedException();
-        public string StateText => throw new NotImplementedException();
+
+        // On when every op that can tell is applied, off when one is not, null when none can tell.
+        // An op that isn't available, reads null, or that Windows refused (a "skip:" note in the
+        // saved bag) doesn't count.
+        public bool? Detect(Bag saved)
+        {
+            bool any = false;
+            foreach (var op in Ops)
+            {
+                if (!op.Available || (saved != null && saved.ContainsKey("skip:" + op.Key))) continue;
+                bool? a = op.IsApplied();
+                if (a == false) return false;
+                if (a == true) any = true;
+            }
+            return any ? true : (bool?)null;
+        }
+
+        public string StateText => BlockedReason != null ? "blocked" : On == true ? "on" : On == false ? "off" : "unknown";
     }
 }
