@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 
 namespace ZeroDrag.Core
 {
+    // The primary display path as Windows' display config reports it. Desktop is "WxH".
     public sealed class StretchState
     {
         public string Desktop;
