@@ -14,5 +14,7 @@ start() { # name, then the server's arguments
   mono "$here/out/Tools.exe" "$@" >"$ZD_STUBS_STATE/$1.log" 2>&1 & pids+=($!)
 }
 # servers are added here by the issues that bring them
+start Website "$here/site" 18080; export ZERODRAG_API=http://127.0.0.1:18080
+for i in $(seq 100); do (: </dev/tcp/127.0.0.1/18080) 2>/dev/null && break; sleep 0.1; done
 trap 'for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done' EXIT
 "$@"
