@@ -173,7 +173,7 @@ namespace ZeroDrag.Tests
                 Updater.LaunchSwap("/tmp/ZeroDrag-1.4.0.exe", "/opt/zd/ZeroDrag.exe");
                 Assert.Contains("copy /y \"/tmp/ZeroDrag-1.4.0.exe\" \"/opt/zd/ZeroDrag.exe\"", Recorded(state, "zerodrag-update.cmd"));
             }
-            finally { Environment.SetEnvironmentVariable("ZD_STUBS_STATE", was); }
+            finally { Environment.SetEnvironmentVariable("ZD_STUBS_STATE", was); Directory.Delete(state, true); }
         }
 
         // What the cmd stand-in recorded once it has been handed the launcher.
