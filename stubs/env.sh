@@ -13,10 +13,9 @@ pids=()
 start() { # name, then the server's arguments
   mono "$here/out/Tools.exe" "$@" >"$ZD_STUBS_STATE/$1.log" 2>&1 & pids+=($!)
 }
-# servers are added here by the issues that bring them
+trap 'for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done' EXIT
 rm -f "$ZD_STUBS_STATE/DnsServer.log"; start DnsServer "$here/dns-hosts.txt" 127.0.0.1; export ZERODRAG_DNS=127.0.0.1
 for i in {1..50}; do grep -qs listening "$ZD_STUBS_STATE/DnsServer.log" && break; sleep 0.1; done
 start Website "$here/site" 18080; export ZERODRAG_API=http://127.0.0.1:18080
 for i in $(seq 100); do (: </dev/tcp/127.0.0.1/18080) 2>/dev/null && break; sleep 0.1; done
-trap 'for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done' EXIT
 "$@"
