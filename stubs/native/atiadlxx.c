@@ -6,6 +6,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include "state.h"
 
 enum { ADL_OK = 0, ADL_ERR = -1, ADL_ERR_NOT_INIT = -2, ADL_ERR_INVALID_PARAM = -3,
        ADL_ERR_INVALID_PARAM_SIZE = -4, ADL_ERR_INVALID_ADL_IDX = -5, ADL_ERR_NULL_POINTER = -9 };
@@ -28,31 +29,12 @@ typedef struct { int iFlags, iModeWidth, iModeHeight, iBaseModeWidth, iBaseModeH
 
 static AllocFn alloc_cb;
 
-static FILE *state_file(const char *name, const char *mode)
-{
-    char path[4096];
-    const char *d = getenv("ZD_STUBS_STATE");
-    snprintf(path, sizeof path, "%s/%s", d && *d ? d : "/tmp/zerodrag-stubs", name);
-    return fopen(path, mode);
-}
-
 /* Only an `amd` line in gpus means an AMD card; no file means the machine's one NVIDIA card. */
-static int has_amd(void)
-{
-    char line[64];
-    int found = 0;
-    FILE *f = state_file("gpus", "r");
-    if (!f) return 0;
-    while (fgets(line, sizeof line, f)) found |= strncasecmp(line, "amd", 3) == 0;
-    fclose(f);
-    return found;
-}
-
 int ADL_Main_Control_Create(AllocFn callback, int enumConnectedAdapters)
 {
     (void)enumConnectedAdapters;
     if (!callback) return ADL_ERR_NULL_POINTER;
-    alloc_cb = has_amd() ? callback : NULL;
+    alloc_cb = gpu_listed("amd") ? callback : NULL;
     return alloc_cb ? ADL_OK : ADL_ERR;
 }
 

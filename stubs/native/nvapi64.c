@@ -10,6 +10,7 @@
 #include <string.h>
 #include <strings.h>
 #include <sys/stat.h>
+#include "state.h"
 
 enum { OK = 0, ERR = -1, BAD_ARG = -5, NO_DEVICE = -6, BAD_HANDLE = -8, BAD_VERSION = -9,
        NOT_INIT = -4, NOT_SUPPORTED = -104, SETTING_NOT_FOUND = -160, PROFILE_NOT_FOUND = -163,
@@ -24,24 +25,6 @@ typedef struct { char *name; App *apps; int napps; Setting *set; int nset; } Pro
 typedef struct { Profile **p; int n; } Session;
 
 static int inited;
-
-static void state_path(char *buf, size_t n, const char *name)
-{
-    const char *d = getenv("ZD_STUBS_STATE");
-    snprintf(buf, n, "%s/%s", d && *d ? d : "/tmp/zerodrag-stubs", name);
-}
-
-static int has_nvidia(void)
-{
-    char path[4096], line[64];
-    state_path(path, sizeof path, "gpus");
-    FILE *f = fopen(path, "r");
-    if (!f) return 1;
-    int found = 0;
-    while (fgets(line, sizeof line, f)) found |= strncasecmp(line, "nvidia", 6) == 0;
-    fclose(f);
-    return found;
-}
 
 /* UTF-16 (the structs) <-> UTF-8 (the session and the file); BMP code units one by one. */
 static char *from16(const uint16_t *s)
@@ -138,7 +121,7 @@ static int check(Session *s, Profile *p)
     return BAD_HANDLE;
 }
 
-static int Initialize(void) { return has_nvidia() ? (inited = 1, OK) : NO_DEVICE; }
+static int Initialize(void) { return gpu_listed("nvidia") ? (inited = 1, OK) : NO_DEVICE; }
 
 static int CreateSession(Session **out)
 {

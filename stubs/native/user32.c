@@ -10,6 +10,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include "state.h"
 
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
@@ -54,18 +55,10 @@ static const uint32_t depths[] = {8, 16, 32};
 
 typedef struct { int dw, dh, tw, th, hz, scaling, sw, sh, shz; } STATE;
 
-static FILE *open_state(const char *name, const char *how)
-{
-    char p[1024];
-    const char *d = getenv("ZD_STUBS_STATE");
-    snprintf(p, sizeof p, "%s/%s", d && *d ? d : "/tmp/zerodrag-stubs", name);
-    return fopen(p, how);
-}
-
 static STATE load(void)
 {
     STATE s = {1920, 1080, 1920, 1080, 144, 1, 1920, 1080, 144}, t;
-    FILE *f = open_state("display", "r");
+    FILE *f = state_file("display", "r");
     if (!f) return s;
     if (fscanf(f, "%d %d %d %d %d %d %d %d %d", &t.dw, &t.dh, &t.tw, &t.th, &t.hz, &t.scaling,
                &t.sw, &t.sh, &t.shz) == 9) s = t;
@@ -75,7 +68,7 @@ static STATE load(void)
 
 static void store(const STATE *s)
 {
-    FILE *f = open_state("display", "w");
+    FILE *f = state_file("display", "w");
     if (!f) return;
     fprintf(f, "%d %d %d %d %d %d %d %d %d\n", s->dw, s->dh, s->tw, s->th, s->hz, s->scaling, s->sw, s->sh, s->shz);
     fclose(f);
@@ -86,7 +79,7 @@ static int modes(int (*m)[3])
 {
     int n = 0;
     for (; n < NBUILTIN; n++) memcpy(m[n], builtin[n], sizeof m[n]);
-    FILE *f = open_state("custom-modes", "r");
+    FILE *f = state_file("custom-modes", "r");
     if (!f) return n;
     int w, h, hz;
     while (n < MAXMODES && fscanf(f, "%d %d %d", &w, &h, &hz) == 3)
