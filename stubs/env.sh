@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Runs a command with the stand-ins in place: Windows' tools on PATH, the driver and user32
-# stand-ins on LD_LIBRARY_PATH, the website and DNS stand-ins started on 127.0.0.1 (and stopped
-# after), ZERODRAG_API and ZERODRAG_DNS pointing the program at them.
+# stand-ins on LD_LIBRARY_PATH, the website, DNS and region-server stand-ins started on 127.0.0.1
+# (and stopped after), ZERODRAG_API, ZERODRAG_DNS and ZERODRAG_PING pointing the program at them.
 set -uo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 export ZD_STUBS_STATE=${ZD_STUBS_STATE:-/tmp/zerodrag-stubs}
@@ -18,4 +18,6 @@ rm -f "$ZD_STUBS_STATE/DnsServer.log"; start DnsServer "$here/dns-hosts.txt" 127
 for i in {1..50}; do grep -qs listening "$ZD_STUBS_STATE/DnsServer.log" && break; sleep 0.1; done
 start Website "$here/site" 18080; export ZERODRAG_API=http://127.0.0.1:18080
 for i in $(seq 100); do (: </dev/tcp/127.0.0.1/18080) 2>/dev/null && break; sleep 0.1; done
+start RegionServer 127.0.0.1; export ZERODRAG_PING=127.0.0.1
+for i in $(seq 100); do (: </dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep 0.1; done
 "$@"

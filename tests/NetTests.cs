@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
@@ -102,14 +101,10 @@ namespace ZeroDrag.Tests
         }
 
         [Fact]
-        public async Task PingAsync_times_a_listening_region_and_loses_a_refused_one()
+        public async Task PingAsync_times_a_region_through_ZERODRAG_PING_and_loses_one_where_nothing_listens()
         {
-            NetTest.Region local = new NetTest.Region { Name = "Local", Host = "127.0.0.1" };
-            TcpListener l = new TcpListener(IPAddress.Loopback, 443);
-            l.Start();
-            NetTest.PingResult p;
-            try { p = await NetTest.PingAsync(local, 4); }
-            finally { l.Stop(); }
+            NetTest.Region region = new NetTest.Region { Name = "Test", Host = "nowhere.invalid" }; // never resolves
+            NetTest.PingResult p = await NetTest.PingAsync(region, 4);
             Assert.Equal(4, p.Sent);
             Assert.Equal(4, p.Got);
             Assert.True(p.Reached);
@@ -117,7 +112,10 @@ namespace ZeroDrag.Tests
             // Mean gap between samples: at most the spread, which is at most 4 x (avg - best).
             Assert.InRange(p.Jitter, 0, 4 * (p.Avg - p.Best) + 1e-9);
 
-            p = await NetTest.PingAsync(local, 4);
+            string ping = Environment.GetEnvironmentVariable("ZERODRAG_PING");
+            Environment.SetEnvironmentVariable("ZERODRAG_PING", "127.0.0.9"); // nothing listens there
+            try { p = await NetTest.PingAsync(region, 4); }
+            finally { Environment.SetEnvironmentVariable("ZERODRAG_PING", ping); }
             Assert.Equal(4, p.Sent);
             Assert.False(p.Reached);
             Assert.Equal(100, p.LostPercent);

@@ -45,7 +45,7 @@ namespace ZeroDrag.Core
             IPAddress ip;
             try
             {
-                IPAddress[] all = await Dns.GetHostAddressesAsync(r.Host);
+                IPAddress[] all = PingOverride is IPAddress o ? new[] { o } : await Dns.GetHostAddressesAsync(r.Host);
                 // IPv4 is preferred so results compare like with like across regions; an IPv6-only
                 // answer is still used.
                 ip = all.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? all.FirstOrDefault();
@@ -137,6 +137,8 @@ namespace ZeroDrag.Core
         static readonly Random Rng = new Random();
         // The server the timing asks instead of the provider's: set with the ZERODRAG_DNS environment variable (an address).
         static IPAddress DnsOverride => IPAddress.TryParse(Environment.GetEnvironmentVariable("ZERODRAG_DNS")?.Trim(), out IPAddress a) ? a : null;
+        // The address PingAsync connects to instead of the region's looked-up host: set with the ZERODRAG_PING environment variable (an address).
+        static IPAddress PingOverride => IPAddress.TryParse(Environment.GetEnvironmentVariable("ZERODRAG_PING")?.Trim(), out IPAddress a) ? a : null;
 
         public static async Task<DnsResult> TimeDnsAsync(string name, IPAddress server, DnsChoice choice = null, CancellationToken ct = default)
         {
