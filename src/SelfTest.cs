@@ -222,10 +222,11 @@ internal static class SelfTest
 			using (NvDrs check = new NvDrs())
 			{
 				int pi = Array.IndexOf(args, "--nvpath");
-				nint cp = check.FindProfileForApp(pi >= 0 && pi + 1 < args.Length ? args[pi + 1] : "rob run.exe", out string cpn);
+				string cexe = pi >= 0 && pi + 1 < args.Length ? args[pi + 1] : "rob run.exe";
+				nint cp = check.FindProfileForApp(cexe, out string cpn);
 				// Value is logged even when the setting was not found, so a missing setting and a
 				// real value of zero look alike here.
-				Line(cp == IntPtr.Zero ? $"now: no profile for rob run.exe"
+				Line(cp == IntPtr.Zero ? $"now: no profile for {cexe}"
 					: $"now: {cpn}: bias={check.GetDword(cp, 0x00738E8F).Value} auto={check.GetDword(cp, 0x00638E8F).Value} trss={check.GetDword(cp, 0x10D48A85).Value}");
 			}
 			File.WriteAllText(outFile, report.ToString());

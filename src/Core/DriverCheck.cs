@@ -60,7 +60,6 @@ namespace ZeroDrag.Core
             string[] p = (raw ?? "").Split('.');
             if (p.Length != 4 || !p.All(x => x.Length > 0 && x.All(char.IsDigit))) return null;
             string d = p[2] + p[3].PadLeft(4, '0');
-            if (d.Length < 5) return null;
             d = d.Substring(d.Length - 5);
             return d.Substring(0, 3) + "." + d.Substring(3);
         }
@@ -81,7 +80,7 @@ namespace ZeroDrag.Core
                 string v = d.TryGetValue("version", out object vo) ? vo as string : null;
                 DateTime rel;
                 DateTime? released = d.TryGetValue("released", out object ro) && DateTime.TryParseExact(ro as string, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out rel) ? rel : (DateTime?)null;
-                return (Version.TryParse(v, out _) ? v : null, released, d.TryGetValue("details", out object det) ? det as string : null);
+                return (v, released, d.TryGetValue("details", out object det) ? det as string : null);
             }
             catch (Exception ex) { Log.Error("Newest NVIDIA driver", ex); return (null, null, null); }
         }

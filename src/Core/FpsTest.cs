@@ -8,8 +8,9 @@ namespace ZeroDrag.Core
 {
     public static class FpsTest
     {
-        // A frame-time CSV (a FrameTime column in ms). The 1% and 0.1% lows are the fps of the
-        // slowest 1% and 0.1% of frames (at least one), from their mean frame time. A file without
+        // A frame-time CSV (a FrameTime column in ms). The average is the mean of each frame's fps;
+        // the 1% and 0.1% lows are the fps of the slowest 1% and 0.1% of frames (at least one), from
+        // their mean frame time. A file without
         // a FrameTime column or without frames gives all zeros, which the caller shows as is.
         public static FpsResult Analyze(string csvPath)
         {
@@ -27,7 +28,7 @@ namespace ZeroDrag.Core
             return new FpsResult
             {
                 Frames = ms.Count,
-                AvgFps = 1000 / ms.Average(),
+                AvgFps = ms.Average(t => 1000 / t),
                 Low1 = 1000 / ms.Take(Math.Max(1, ms.Count / 100)).Average(),
                 Low01 = 1000 / ms.Take(Math.Max(1, ms.Count / 1000)).Average(),
             };

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Net.Http;
-using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -92,68 +90,8 @@ namespace ZeroDrag.Licensing
 
         static bool Verify(byte[] data, byte[] sig, byte[] qx, byte[] qy)
         {
-            if (sig.Length != 64 || qx.Length != 32 || qy.Length != 32) return false;
-            try
-            {
-                using (ECDsa e = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = qx, Y = qy } }))
-                    return e.VerifyData(data, sig, HashAlgorithmName.SHA256);
-            }
-            catch (NotImplementedException) { return VerifyP256(data, sig, qx, qy); } // Mono has no ECDsa
-            catch (CryptographicException) { return false; }
-        }
-
-        // ECDSA P-256 verification in plain arithmetic, for runtimes without ECDsa (Mono).
-        static readonly BigInteger P = Hex("FFFFFFFF00000001000000000000000000000000FFFFFFFFFFFFFFFFFFFFFFFF"),
-            N = Hex("FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551"),
-            B = Hex("5AC635D8AA3A93E7B3EBBD55769886BC651D06B0CC53B0F63BCE3C3E27D2604B");
-        static readonly BigInteger[] G = { Hex("6B17D1F2E12C4247F8BCE6E563A440F277037D812DEB33A0F4A13945D898C296"), Hex("4FE342E2FE1A7F9B8EE7EB4A7C0F9E162BCE33576B315ECECBB6406837BF51F5") };
-
-        static bool VerifyP256(byte[] data, byte[] sig, byte[] qx, byte[] qy)
-        {
-            BigInteger r = Num(sig, 0), s = Num(sig, 32);
-            BigInteger[] q = { Num(qx, 0), Num(qy, 0) };
-            if (r.IsZero || s.IsZero || r >= N || s >= N || q[0] >= P || q[1] >= P) return false;
-            if (Mod(q[1] * q[1] - (q[0] * q[0] * q[0] - 3 * q[0] + B), P) != 0) return false;
-            BigInteger e, w = Inv(s, N);
-            using (var sha = SHA256.Create()) e = Num(sha.ComputeHash(data), 0);
-            BigInteger[] x = Add(Mul(Mod(e * w, N), G), Mul(Mod(r * w, N), q));
-            return x != null && Mod(x[0], N) == r;
-        }
-
-        static BigInteger Hex(string h) { return BigInteger.Parse("0" + h, NumberStyles.HexNumber); }
-        static BigInteger Num(byte[] b, int at)
-        {
-            var le = new byte[33];
-            for (int i = 0; i < 32; i++) le[i] = b[at + 31 - i];
-            return new BigInteger(le);
-        }
-        static BigInteger Mod(BigInteger v, BigInteger m) { v %= m; return v.Sign < 0 ? v + m : v; }
-        static BigInteger Inv(BigInteger v, BigInteger m) { return BigInteger.ModPow(Mod(v, m), m - 2, m); }
-
-        // Affine points; null is the point at infinity.
-        static BigInteger[] Add(BigInteger[] a, BigInteger[] b)
-        {
-            if (a == null) return b;
-            if (b == null) return a;
-            BigInteger l;
-            if (a[0] == b[0])
-            {
-                if (Mod(a[1] + b[1], P).IsZero) return null;
-                l = (3 * a[0] * a[0] - 3) * Inv(2 * a[1], P);
-            }
-            else l = (b[1] - a[1]) * Inv(b[0] - a[0], P);
-            BigInteger x = Mod(l * l - a[0] - b[0], P);
-            return new[] { x, Mod(l * (a[0] - x) - a[1], P) };
-        }
-        static BigInteger[] Mul(BigInteger k, BigInteger[] pt)
-        {
-            BigInteger[] acc = null;
-            for (int i = 255; i >= 0; i--)
-            {
-                acc = Add(acc, acc);
-                if (!((k >> i) & 1).IsZero) acc = Add(acc, pt);
-            }
-            return acc;
+            using (ECDsa e = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = qx, Y = qy } }))
+                return e.VerifyData(data, sig, HashAlgorithmName.SHA256);
         }
     }
 }

@@ -8,7 +8,7 @@ namespace ZeroDrag.Core.Tweaks
         // made, else why there's none, for a person.
         public static string Create(string description)
         {
-            string cmd = "Checkpoint-Computer -Description '" + description.Replace("\"", "").Replace("'", "''")
+            string cmd = "Checkpoint-Computer -Description '" + description
                 + "' -RestorePointType MODIFY_SETTINGS";
             try
             {
