@@ -306,7 +306,8 @@ static int GetSetting(Session *s, Profile *p, uint32_t id, void *set)
     Setting *x = find_setting(p, id);
     if (!x) return SETTING_NOT_FOUND;
     memset((char *)set + 4, 0, 12320 - 4);
-    U32(set, 4100) = id; U32(set, 4112) = !x->user; U32(set, 4116) = x->haspre;
+    /* Predefined: the driver's own value, or a user's equal to it */
+    U32(set, 4100) = id; U32(set, 4112) = !x->user || (x->haspre && x->cur == x->pre); U32(set, 4116) = x->haspre;
     U32(set, 4120) = x->pre; U32(set, 8220) = x->cur;
     return OK;
 }
