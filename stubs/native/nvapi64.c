@@ -9,7 +9,6 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
-#include <sys/stat.h>
 #include "state.h"
 
 enum { OK = 0, ERR = -1, BAD_ARG = -5, NO_DEVICE = -6, BAD_HANDLE = -8, BAD_VERSION = -9,
@@ -142,9 +141,8 @@ static int LoadSettings(Session *s)
 {
     if (!s) return BAD_HANDLE;
     free_db(s);
-    char path[4096], line[16384];
-    state_path(path, sizeof path, "nvdrs");
-    FILE *f = fopen(path, "r");
+    char line[16384];
+    FILE *f = state_file("nvdrs", "r");
     if (!f) return OK; /* nothing saved yet: an empty database */
     Profile *p = NULL;
     while (fgets(line, sizeof line, f)) {
@@ -173,12 +171,7 @@ static int LoadSettings(Session *s)
 static int SaveSettings(Session *s)
 {
     if (!s) return BAD_HANDLE;
-    char path[4096], tmp[4200];
-    state_path(path, sizeof path, "");
-    mkdir(path, 0777);
-    state_path(path, sizeof path, "nvdrs");
-    snprintf(tmp, sizeof tmp, "%s.tmp", path);
-    FILE *f = fopen(tmp, "w");
+    FILE *f = state_file("nvdrs", "w");
     if (!f) return ERR;
     for (int i = 0; i < s->n; i++) {
         Profile *p = s->p[i];
@@ -191,7 +184,7 @@ static int SaveSettings(Session *s)
         }
     }
     fclose(f);
-    return rename(tmp, path) ? ERR : OK;
+    return OK;
 }
 
 static Profile *by_name(Session *s, const char *name)
@@ -393,10 +386,8 @@ static int SaveCustomDisplay(uint32_t *ids, uint32_t n, uint32_t outputOnly, uin
     if (!inited) return NOT_INIT;
     if (!ids_ok(ids, n)) return BAD_ARG;
     if (!trial.on) return ERR;
-    char path[4096];
-    state_path(path, sizeof path, "custom-modes");
     trial.on = 0;
-    FILE *f = fopen(path, "a");
+    FILE *f = state_file("custom-modes", "a");
     if (!f) return ERR;
     fprintf(f, "%u %u %u\n", trial.w, trial.h, trial.hz);
     fclose(f);

@@ -5,16 +5,11 @@
 #include <string.h>
 #include <strings.h>
 
-static inline void state_path(char *buf, size_t n, const char *name)
-{
-    const char *d = getenv("ZD_STUBS_STATE");
-    snprintf(buf, n, "%s/%s", d && *d ? d : "/tmp/zerodrag-stubs", name);
-}
-
 static inline FILE *state_file(const char *name, const char *mode)
 {
     char path[4096];
-    state_path(path, sizeof path, name);
+    const char *d = getenv("ZD_STUBS_STATE");
+    snprintf(path, sizeof path, "%s/%s", d && *d ? d : "/tmp/zerodrag-stubs", name);
     return fopen(path, mode);
 }
 
