@@ -2,7 +2,7 @@
  * settings (DRS) calls NvDrs.cs makes and the custom-display calls GpuRes.cs makes.
  * State under $ZD_STUBS_STATE: `gpus` (no `nvidia` line: Initialize fails; no file: one NVIDIA
  * card), `nvdrs` (the settings database SaveSettings writes and LoadSettings reads, one line each:
- * "P<TAB>profile", "A<TAB>exe<TAB>friendly name", "S<TAB>id<TAB>value<TAB>user 0/1<TAB>predefined
+ * "P<TAB>profile", "A<TAB>exe", "S<TAB>id<TAB>value<TAB>user 0/1<TAB>predefined
  * value or -"), `custom-modes` (SaveCustomDisplay appends "W H HZ"). */
 #include <stdint.h>
 #include <stdio.h>
@@ -19,8 +19,7 @@ enum { OK = 0, ERR = -1, BAD_ARG = -5, NO_DEVICE = -6, BAD_HANDLE = -8, BAD_VERS
 #define U32(p, off) (*(uint32_t *)((char *)(p) + (off)))
 
 typedef struct { uint32_t id, cur, pre; int user, haspre; } Setting;
-typedef struct { char *exe, *friendly; } App;
-typedef struct { char *name; App *apps; int napps; Setting *set; int nset; } Profile;
+typedef struct { char *name; char **apps; int napps; Setting *set; int nset; } Profile;
 typedef struct { Profile **p; int n; } Session;
 
 static int inited;
@@ -70,7 +69,7 @@ static int exe_match(const char *a, const char *b)
 
 static void free_profile(Profile *p)
 {
-    for (int j = 0; j < p->napps; j++) { free(p->apps[j].exe); free(p->apps[j].friendly); }
+    for (int j = 0; j < p->napps; j++) free(p->apps[j]);
     free(p->apps); free(p->set); free(p->name); free(p);
 }
 
@@ -90,10 +89,10 @@ static Profile *add_profile(Session *s, char *name)
     return p;
 }
 
-static void add_app(Profile *p, char *exe, char *friendly)
+static void add_app(Profile *p, char *exe)
 {
     p->apps = realloc(p->apps, (p->napps + 1) * sizeof *p->apps);
-    p->apps[p->napps++] = (App){ exe, friendly };
+    p->apps[p->napps++] = exe;
 }
 
 static Setting *find_setting(Profile *p, uint32_t id)
@@ -152,9 +151,8 @@ static int LoadSettings(Session *s)
         *f1++ = 0;
         if (!strcmp(line, "P")) p = add_profile(s, strdup(f1));
         else if (p && !strcmp(line, "A")) {
-            char *fr = strchr(f1, '\t');
-            if (fr) *fr++ = 0;
-            add_app(p, strdup(f1), strdup(fr ? fr : ""));
+            f1[strcspn(f1, "\t")] = 0; /* a friendly name after it goes unread */
+            add_app(p, strdup(f1));
         } else if (p && !strcmp(line, "S")) {
             char pre[32] = "-";
             long id, cur; int user = 1;
@@ -176,7 +174,7 @@ static int SaveSettings(Session *s)
     for (int i = 0; i < s->n; i++) {
         Profile *p = s->p[i];
         fprintf(f, "P\t%s\n", p->name);
-        for (int j = 0; j < p->napps; j++) fprintf(f, "A\t%s\t%s\n", p->apps[j].exe, p->apps[j].friendly);
+        for (int j = 0; j < p->napps; j++) fprintf(f, "A\t%s\n", p->apps[j]);
         for (int j = 0; j < p->nset; j++) {
             Setting *x = &p->set[j];
             fprintf(f, "S\t0x%08X\t%u\t%d\t", x->id, x->cur, x->user);
@@ -224,8 +222,6 @@ static int GetProfileInfo(Session *s, Profile *p, void *info)
     if (!info) return BAD_ARG;
     if (U32(info, 0) != VER(4116)) return BAD_VERSION;
     to16((uint16_t *)((char *)info + 4), p->name);
-    U32(info, 4100) = 1; U32(info, 4104) = 0; /* gpuSupport geforce; not predefined */
-    U32(info, 4108) = p->napps; U32(info, 4112) = p->nset;
     return OK;
 }
 
@@ -250,8 +246,8 @@ static int CreateApplication(Session *s, Profile *p, void *app)
     if (!*exe) { free(exe); return BAD_ARG; }
     for (int i = 0; i < s->n; i++)
         for (int j = 0; j < s->p[i]->napps; j++)
-            if (!strcasecmp(s->p[i]->apps[j].exe, exe)) { free(exe); return EXE_IN_USE; }
-    add_app(p, exe, from16((uint16_t *)((char *)app + 4104)));
+            if (!strcasecmp(s->p[i]->apps[j], exe)) { free(exe); return EXE_IN_USE; }
+    add_app(p, exe);
     return OK;
 }
 
@@ -263,10 +259,7 @@ static int FindApplicationByName(Session *s, uint16_t *name, Profile **out, void
     *out = NULL;
     for (int i = 0; i < s->n; i++)
         for (int j = 0; j < s->p[i]->napps; j++)
-            if (exe_match(s->p[i]->apps[j].exe, n)) {
-                memset((char *)app + 4, 0, 12296 - 4);
-                to16((uint16_t *)((char *)app + 8), s->p[i]->apps[j].exe);
-                to16((uint16_t *)((char *)app + 4104), s->p[i]->apps[j].friendly);
+            if (exe_match(s->p[i]->apps[j], n)) {
                 *out = s->p[i];
                 free(n);
                 return OK;
@@ -300,8 +293,7 @@ static int GetSetting(Session *s, Profile *p, uint32_t id, void *set)
     if (!x) return SETTING_NOT_FOUND;
     memset((char *)set + 4, 0, 12320 - 4);
     /* Predefined: the driver's own value, or a user's equal to it */
-    U32(set, 4100) = id; U32(set, 4112) = !x->user || (x->haspre && x->cur == x->pre); U32(set, 4116) = x->haspre;
-    U32(set, 4120) = x->pre; U32(set, 8220) = x->cur;
+    U32(set, 4100) = id; U32(set, 4112) = !x->user || (x->haspre && x->cur == x->pre); U32(set, 8220) = x->cur;
     return OK;
 }
 
@@ -351,12 +343,10 @@ static int GetTiming(uint32_t id, TimingInput *in, Timing *t)
     if (!in->width || !in->height || in->width > 16384 || in->height > 16384 || in->rr <= 0 || in->type < 0 || in->type > 12) return BAD_ARG;
     unsigned hz = (unsigned)(in->rr + 0.5f);
     memset(t, 0, sizeof *t);
-    t->HVisible = in->width; t->HFrontPorch = 48; t->HSyncWidth = 32; t->HTotal = in->width + 160; t->HSyncPol = 0;
-    t->VVisible = in->height; t->VFrontPorch = 3; t->VSyncWidth = 5; t->VTotal = in->height + in->height / 25 + 8; t->VSyncPol = 1;
+    t->HVisible = in->width; t->HTotal = in->width + 160;
+    t->VVisible = in->height; t->VTotal = in->height + in->height / 25 + 8;
     t->pclk = (uint32_t)((uint64_t)t->HTotal * t->VTotal * hz / 10000);
-    t->etc.rr = hz; t->etc.rrx1k = hz * 1000; t->etc.aspect = in->width << 16 | in->height;
-    t->etc.rep = 1;
-    memcpy(t->etc.name, "CVT-RB", 7);
+    t->etc.rr = hz; t->etc.rrx1k = hz * 1000;
     return OK;
 }
 
