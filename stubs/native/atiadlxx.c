@@ -56,7 +56,7 @@ int ADL_Adapter_AdapterInfo_Get(AdapterInfo *info, int size)
     strcpy(info->strUDID, "PCI_VEN_1002&DEV_73DF&SUBSYS_00000000&REV_C1_4&0&0008&01");
     info->iBusNumber = 3; info->iVendorID = 1002;
     strcpy(info->strAdapterName, "AMD Radeon RX 6700 XT");
-    strcpy(info->strDisplayName, "\\\\.\\DISPLAY1");
+    strcpy(info->strDisplayName, DISPLAY1);
     info->iPresent = info->iExist = 1;
     strcpy(info->strDriverPath, "\\REGISTRY\\MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\{4d36e968-e325-11ce-bfc1-08002be10318}\\0000");
     strcpy(info->strPNPString, "PCI\\VEN_1002&DEV_73DF");

@@ -1,9 +1,11 @@
 /* Shared by the C stand-ins: where they keep their state ($ZD_STUBS_STATE, else
- * /tmp/zerodrag-stubs), and which graphics cards its `gpus` file lists. */
+ * /tmp/zerodrag-stubs), which graphics cards its `gpus` file lists, and the one display's GDI name. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+
+#define DISPLAY1 "\\\\.\\DISPLAY1"
 
 static inline FILE *state_file(const char *name, const char *mode)
 {

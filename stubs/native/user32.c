@@ -187,8 +187,6 @@ static void put(uint16_t *dst, int max, const char *s)
     dst[i] = 0;
 }
 
-static const char *Gdi = "\\\\.\\DISPLAY1";
-
 /* NULL or \\.\DISPLAY1 */
 static int our_device(const uint16_t *name)
 {
@@ -197,7 +195,7 @@ static int our_device(const uint16_t *name)
     int i = 0;
     for (; name[i] && i < 63; i++) a[i] = name[i] < 128 ? (char)name[i] : '?';
     a[i] = 0;
-    return strcasecmp(a, Gdi) == 0;
+    return strcasecmp(a, DISPLAY1) == 0;
 }
 
 #define ENUM_CURRENT_SETTINGS 0xFFFFFFFFu
@@ -221,7 +219,7 @@ int32_t EnumDisplaySettingsW(const uint16_t *device, uint32_t modeNum, DEVMODEW 
     }
     uint16_t size = dm->size;
     memset(dm, 0, size < sizeof *dm ? size : sizeof *dm);
-    put(dm->name, 32, Gdi);
+    put(dm->name, 32, DISPLAY1);
     dm->spec = 0x401; dm->size = size;
     dm->fields = 0x20 | 0x40000 | 0x80000 | 0x100000 | 0x200000 | 0x400000; /* position, bpp, w, h, flags, frequency */
     dm->bpp = bpp; dm->w = w; dm->h = h; dm->freq = hz;
@@ -235,7 +233,7 @@ int32_t EnumDisplayDevicesW(const uint16_t *device, uint32_t devNum, DISPLAY_DEV
     if (device || devNum != 0 || !dd || dd->cb < sizeof *dd) return 0;
     memset(dd, 0, sizeof *dd);
     dd->cb = sizeof *dd;
-    put(dd->name, 32, Gdi);
+    put(dd->name, 32, DISPLAY1);
     put(dd->string, 128, "Stand-in display adapter");
     dd->flags = 1 | 4; /* attached to the desktop, primary */
     return 1;
