@@ -9,17 +9,16 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <strings.h>
 #include "state.h"
 
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_BAD_CONFIGURATION 1610
+#define QDC_ONLY_ACTIVE_PATHS 2
 #define SDC_SUPPLIED 0x20
 #define SDC_VALIDATE 0x40
 #define SDC_APPLY 0x80
 #define SDC_SAVE 0x200
-#define SDC_ALLOW_CHANGES 0x400
 #define ADAPTER_LOW 0x1d2a0u
 #define TARGET_ID 0x1100u
 
@@ -51,7 +50,7 @@ static const int builtin[][3] = {
     {1280, 720, 60}, {1152, 864, 75}, {1024, 768, 75}, {1024, 768, 60}, {800, 600, 60}, {640, 480, 60}};
 #define NBUILTIN ((int)(sizeof builtin / sizeof builtin[0]))
 #define MAXMODES 256
-static const uint32_t depths[] = {8, 16, 32};
+#define NDEPTHS 3 /* 8, 16 and 32 bits a pixel */
 
 typedef struct { int dw, dh, tw, th, hz, scaling, sw, sh, shz; } STATE;
 
@@ -108,11 +107,9 @@ static SIGNAL timing(int w, int h, int hz)
     return t;
 }
 
-static int qdc_flags_ok(uint32_t flags) { return flags == 1 || flags == 2; } /* QDC_ALL_PATHS, QDC_ONLY_ACTIVE_PATHS */
-
 int32_t GetDisplayConfigBufferSizes(uint32_t flags, uint32_t *numPaths, uint32_t *numModes)
 {
-    if (!qdc_flags_ok(flags) || !numPaths || !numModes) return ERROR_INVALID_PARAMETER;
+    if (flags != QDC_ONLY_ACTIVE_PATHS || !numPaths || !numModes) return ERROR_INVALID_PARAMETER;
     *numPaths = 1;
     *numModes = 2;
     return 0;
@@ -120,7 +117,7 @@ int32_t GetDisplayConfigBufferSizes(uint32_t flags, uint32_t *numPaths, uint32_t
 
 int32_t QueryDisplayConfig(uint32_t flags, uint32_t *numPaths, PATH *paths, uint32_t *numModes, MODE *modes, void *topology)
 {
-    if (!qdc_flags_ok(flags) || topology || !numPaths || !paths || !numModes || !modes) return ERROR_INVALID_PARAMETER;
+    if (flags != QDC_ONLY_ACTIVE_PATHS || topology || !numPaths || !paths || !numModes || !modes) return ERROR_INVALID_PARAMETER;
     if (*numPaths < 1 || *numModes < 2) return ERROR_INSUFFICIENT_BUFFER;
     STATE s = load();
     LUID a = {ADAPTER_LOW, 0};
@@ -144,7 +141,7 @@ static int ours(LUID a) { return a.low == ADAPTER_LOW && a.high == 0; }
 int32_t SetDisplayConfig(uint32_t numPaths, PATH *paths, uint32_t numModes, MODE *modes, uint32_t flags)
 {
     int validate = !!(flags & SDC_VALIDATE), apply = !!(flags & SDC_APPLY);
-    if ((flags & ~(SDC_SUPPLIED | SDC_VALIDATE | SDC_APPLY | SDC_SAVE | SDC_ALLOW_CHANGES)) || !(flags & SDC_SUPPLIED) ||
+    if ((flags & ~(SDC_SUPPLIED | SDC_VALIDATE | SDC_APPLY | SDC_SAVE)) || !(flags & SDC_SUPPLIED) ||
         validate == apply || ((flags & SDC_SAVE) && !apply) || !numPaths || !paths || !numModes || !modes)
         return ERROR_INVALID_PARAMETER;
     if (numPaths > 1) return ERROR_BAD_CONFIGURATION; /* one monitor: no target for a second path */
@@ -187,42 +184,24 @@ static void put(uint16_t *dst, int max, const char *s)
     dst[i] = 0;
 }
 
-/* NULL or \\.\DISPLAY1 */
-static int our_device(const uint16_t *name)
-{
-    if (!name) return 1;
-    char a[64];
-    int i = 0;
-    for (; name[i] && i < 63; i++) a[i] = name[i] < 128 ? (char)name[i] : '?';
-    a[i] = 0;
-    return strcasecmp(a, DISPLAY1) == 0;
-}
-
 #define ENUM_CURRENT_SETTINGS 0xFFFFFFFFu
 #define ENUM_REGISTRY_SETTINGS 0xFFFFFFFEu
 
 int32_t EnumDisplaySettingsW(const uint16_t *device, uint32_t modeNum, DEVMODEW *dm)
 {
-    if (!dm || dm->size < offsetof(DEVMODEW, rest) || !our_device(device)) return 0;
+    if (device || !dm || dm->size < offsetof(DEVMODEW, rest)) return 0; /* Display asks for the primary (NULL) only */
     int w, h, hz;
-    uint32_t bpp = 32;
     STATE s = load();
     if (modeNum == ENUM_CURRENT_SETTINGS) { w = s.dw; h = s.dh; hz = s.hz; }
     else if (modeNum == ENUM_REGISTRY_SETTINGS) { w = s.sw; h = s.sh; hz = s.shz; }
     else
     {
         /* Each mode at each colour depth, as Windows lists them */
-        int m[MAXMODES][3], n = modes(m), nd = sizeof depths / sizeof depths[0];
-        if (modeNum >= (uint32_t)(n * nd)) return 0;
-        w = m[modeNum / nd][0]; h = m[modeNum / nd][1]; hz = m[modeNum / nd][2];
-        bpp = depths[modeNum % nd];
+        int m[MAXMODES][3], n = modes(m);
+        if (modeNum >= (uint32_t)(n * NDEPTHS)) return 0;
+        w = m[modeNum / NDEPTHS][0]; h = m[modeNum / NDEPTHS][1]; hz = m[modeNum / NDEPTHS][2];
     }
-    uint16_t size = dm->size;
-    memset(dm, 0, size < sizeof *dm ? size : sizeof *dm);
-    put(dm->name, 32, DISPLAY1);
-    dm->spec = 0x401; dm->size = size;
-    dm->fields = 0x20 | 0x40000 | 0x80000 | 0x100000 | 0x200000 | 0x400000; /* position, bpp, w, h, flags, frequency */
-    dm->bpp = bpp; dm->w = w; dm->h = h; dm->freq = hz;
+    dm->w = w; dm->h = h; dm->freq = hz;
     return 1;
 }
 
@@ -231,10 +210,7 @@ int32_t EnumDisplayDevicesW(const uint16_t *device, uint32_t devNum, DISPLAY_DEV
 {
     (void)flags;
     if (device || devNum != 0 || !dd || dd->cb < sizeof *dd) return 0;
-    memset(dd, 0, sizeof *dd);
-    dd->cb = sizeof *dd;
     put(dd->name, 32, DISPLAY1);
-    put(dd->string, 128, "Stand-in display adapter");
     dd->flags = 1 | 4; /* attached to the desktop, primary */
     return 1;
 }
