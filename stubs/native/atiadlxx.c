@@ -51,15 +51,8 @@ int ADL_Adapter_AdapterInfo_Get(AdapterInfo *info, int size)
     if (!alloc_cb) return ADL_ERR_NOT_INIT;
     if (!info) return ADL_ERR_NULL_POINTER;
     if (size < (int)sizeof *info) return ADL_ERR_INVALID_PARAM_SIZE;
-    memset(info, 0, sizeof *info);
-    info->iSize = sizeof *info;
-    strcpy(info->strUDID, "PCI_VEN_1002&DEV_73DF&SUBSYS_00000000&REV_C1_4&0&0008&01");
-    info->iBusNumber = 3; info->iVendorID = 1002;
-    strcpy(info->strAdapterName, "AMD Radeon RX 6700 XT");
+    memset(info, 0, sizeof *info); /* adapter index 0 */
     strcpy(info->strDisplayName, DISPLAY1);
-    info->iPresent = info->iExist = 1;
-    strcpy(info->strDriverPath, "\\REGISTRY\\MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\{4d36e968-e325-11ce-bfc1-08002be10318}\\0000");
-    strcpy(info->strPNPString, "PCI\\VEN_1002&DEV_73DF");
     return ADL_OK;
 }
 
@@ -72,10 +65,7 @@ int ADL_Display_DisplayInfo_Get(int adapter, int *num, ADLDisplayInfo **info, in
     ADLDisplayInfo *d = alloc_cb(sizeof *d); /* the caller frees it */
     if (!d) return ADL_ERR;
     memset(d, 0, sizeof *d);
-    strcpy(d->strDisplayName, "Generic PnP Monitor");
-    strcpy(d->strDisplayManufacturerName, "GSM");
-    d->iDisplayType = 1; d->iDisplayOutputType = 4; d->iDisplayConnector = 10; /* monitor, DisplayPort */
-    d->iDisplayInfoMask = d->iDisplayInfoValue = 3; /* connected, mapped to an adapter */
+    d->iDisplayInfoValue = 3; /* connected, mapped to an adapter */
     *num = 1; *info = d;
     return ADL_OK;
 }
