@@ -1,20 +1,17 @@
 /* Shared by the C stand-ins: where they keep their state ($ZD_STUBS_STATE, else
- * /tmp/zerodrag-stubs), and which graphics cards its `gpus` file lists. */
+ * /tmp/zerodrag-stubs), which graphics cards its `gpus` file lists, and the one display's GDI name. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
 
-static inline void state_path(char *buf, size_t n, const char *name)
-{
-    const char *d = getenv("ZD_STUBS_STATE");
-    snprintf(buf, n, "%s/%s", d && *d ? d : "/tmp/zerodrag-stubs", name);
-}
+#define DISPLAY1 "\\\\.\\DISPLAY1"
 
 static inline FILE *state_file(const char *name, const char *mode)
 {
     char path[4096];
-    state_path(path, sizeof path, name);
+    const char *d = getenv("ZD_STUBS_STATE");
+    snprintf(path, sizeof path, "%s/%s", d && *d ? d : "/tmp/zerodrag-stubs", name);
     return fopen(path, mode);
 }
 
