@@ -1,21 +1,17 @@
 // Stand-in for Windows' powershell.exe, Checkpoint-Computer only: -Command "Checkpoint-Computer
-// -Description '…' -RestorePointType <type>" records a System Restore point in
+// -Description '…' -RestorePointType MODIFY_SETTINGS" records a System Restore point in
 // $ZD_STUBS_STATE/restorepoints.txt (UTC time, type, description a line). As on Windows, none is made
-// within SystemRestorePointCreationFrequency minutes (HKLM\Software\Microsoft\Windows NT\CurrentVersion\
-// SystemRestore, default 1440) of the last one: a warning, and exit code 0.
+// within 1440 minutes (its default creation frequency) of the last one: a warning, and exit code 0.
 using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace Stubs
 {
     static class PowerShell
     {
-        static readonly string[] Types = { "APPLICATION_INSTALL", "APPLICATION_UNINSTALL", "DEVICE_DRIVER_INSTALL", "MODIFY_SETTINGS", "CANCELLED_OPERATION" };
-
         static int Error(string text) { Console.Error.WriteLine("Checkpoint-Computer : " + text); return 1; }
 
         public static int Run(string[] a)
@@ -31,18 +27,15 @@ namespace Stubs
             Match d = Regex.Match(cmd, @"-Description\s+'((?:[^']|'')*)'", RegexOptions.IgnoreCase);
             Match t = Regex.Match(cmd, @"-RestorePointType\s+(\S+)", RegexOptions.IgnoreCase);
             if (!d.Success) return Error("Cannot process command because of one or more missing mandatory parameters: Description.");
-            string type = t.Success ? t.Groups[1].Value.ToUpperInvariant() : "APPLICATION_INSTALL";
-            if (!Types.Contains(type)) return Error("Cannot bind parameter 'RestorePointType'. Cannot convert value \"" + t.Groups[1].Value + "\" to type \"System.String\".");
+            string type = t.Groups[1].Value.ToUpperInvariant();
+            if (type != "MODIFY_SETTINGS") return Error("Cannot bind parameter 'RestorePointType'. Cannot convert value \"" + t.Groups[1].Value + "\" to type \"System.String\".");
 
             string file = Path.Combine(State.Dir, "restorepoints.txt");
             string last = File.Exists(file) ? File.ReadLines(file).LastOrDefault() : null;
-            int minutes = 1440;
-            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore"))
-                if (k?.GetValue("SystemRestorePointCreationFrequency") is int f) minutes = f;
-            if (last != null && DateTime.UtcNow - DateTime.Parse(last.Split('\t')[0], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal) < TimeSpan.FromMinutes(minutes))
+            if (last != null && DateTime.UtcNow - DateTime.Parse(last.Split('\t')[0], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal) < TimeSpan.FromMinutes(1440))
             {
                 Console.WriteLine("WARNING: A new system restore point cannot be created because one has already been created within the past "
-                    + minutes + " minutes. The frequency of restore point creation can be changed by creating the DWORD value "
+                    + "1440 minutes. The frequency of restore point creation can be changed by creating the DWORD value "
                     + "'SystemRestorePointCreationFrequency' under the registry key 'HKLM\\Software\\Microsoft\\Windows NT\\CurrentVersion\\SystemRestore'. "
                     + "The value of this registry key indicates the necessary time interval (in minutes) between two restore point creation. "
                     + "The default value is 1440 minutes (24 hours).");
