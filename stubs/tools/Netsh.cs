@@ -1,6 +1,6 @@
 // Stand-in for Windows' netsh.exe, the part NetTest uses: `interface ipv4|ipv6 set dnsservers`
 // (source=static address=… or source=dhcp) and `add dnsservers … index=N`. Like Windows it finds
-// the interface by its index (or name) and keeps the list in the NameServer value of
+// the interface by its index (name=N) and keeps the list in the NameServer value of
 // HKLM\SYSTEM\CurrentControlSet\Services\Tcpip|Tcpip6\Parameters\Interfaces\<interface id>.
 using System;
 using System.Collections.Generic;
@@ -17,14 +17,14 @@ namespace Stubs
 
         static int Run(string[] args)
         {
-            if (args.Length < 4 || !args[0].StartsWith("int", StringComparison.OrdinalIgnoreCase)
+            if (args.Length < 4 || args[0] != "interface"
                 || (args[1] != "ipv4" && args[1] != "ipv6") || (args[2] != "set" && args[2] != "add") || args[3] != "dnsservers")
                 return Fail("The following command was not found: " + string.Join(" ", args) + ".");
             Dictionary<string, string> a = args.Skip(4).Select(x => x.Split(new[] { '=' }, 2))
                 .ToDictionary(x => x[0].ToLowerInvariant(), x => x.Length > 1 ? x[1].Trim('"') : "");
             a.TryGetValue("name", out string name);
             // Linux has one ifindex for both stacks; Mono gives it through the IPv4 properties.
-            NetworkInterface n = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(i => i.Name == name || Index(i) == name);
+            NetworkInterface n = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(i => Index(i) == name);
             if (n == null) return Fail("The filename, directory name, or volume label syntax is incorrect.");
 
             string path = @"SYSTEM\CurrentControlSet\Services\" + (args[1] == "ipv4" ? "Tcpip" : "Tcpip6") + @"\Parameters\Interfaces\" + n.Id;
