@@ -1,12 +1,11 @@
 // Stand-in for the program's website and licence server (AppConfig.Website, set by ZERODRAG_API),
-// on 127.0.0.1 only: `Tools.exe Website <folder> [port]` (port 18080 when not given).
+// on 127.0.0.1 only: `Tools.exe Website <folder> <port>`.
 //   GET  /zerodrag/version.json        the newest ZeroDrag-<version>.exe in the folder, its size and
 //                                      SHA-256, the ZeroDrag-Setup-<version>.exe beside it, notes.txt
 //   GET  /zerodrag/files/<name>        a file of the folder
 //   GET  /zerodrag/nvidia-driver.json  the newest NVIDIA driver, from the folder's nvidia-driver.txt
 //                                      (version=, released=yyyy-MM-dd, details= lines)
-//   POST /zerodrag/activate            every activation is refused; each attempt is logged to
-//                                      activations.log in the stand-ins' state
+//   POST /zerodrag/activate            every activation is refused (403)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,9 +25,9 @@ namespace Stubs
 
         static int Run(string[] args)
         {
-            dir = Path.GetFullPath(args.Length > 0 ? args[0] : ".");
+            dir = Path.GetFullPath(args[0]);
             var http = new HttpListener();
-            http.Prefixes.Add("http://127.0.0.1:" + (args.Length > 1 ? args[1] : "18080") + "/");
+            http.Prefixes.Add("http://127.0.0.1:" + args[1] + "/");
             http.Start();
             Console.WriteLine("website stand-in serving " + dir);
             while (true)
@@ -52,13 +51,10 @@ namespace Stubs
             if (q.HttpMethod == "POST" && path == "/zerodrag/activate")
             {
                 string text = new StreamReader(q.InputStream, Encoding.UTF8).ReadToEnd();
-                Dictionary<string, object> d = null;
-                try { d = Json.Deserialize<Dictionary<string, object>>(text); } catch { }
-                Func<string, string> Get = n => { object v = null; return d != null && d.TryGetValue(n, out v) ? v as string : null; };
-                string key = Get("key"), machine = Get("machineId"), product = Get("product");
-                File.AppendAllText(Path.Combine(State.Dir, "activations.log"), DateTime.UtcNow.ToString("o") + " key=" + key + " machine=" + machine + " product=" + product + "\n");
-                code = key == null || machine == null || product == null ? 400 : 403;
-                return Obj("ok", false, "error", code == 400 ? "The request needs a key, a machine id and a product." : "This licence key isn't valid for " + product + ".");
+                object product = null;
+                try { Json.Deserialize<Dictionary<string, object>>(text).TryGetValue("product", out product); } catch { }
+                code = 403;
+                return Obj("ok", false, "error", "This licence key isn't valid for " + product + ".");
             }
             if (q.HttpMethod != "GET") { code = 405; return Obj("error", "method not allowed"); }
             if (path == "/zerodrag/version.json") return VersionJson();
