@@ -1,7 +1,7 @@
 // Stand-in for the public DNS resolvers NetTest times (Cloudflare, Google, Quad9): a DNS server
-// on UDP <address>:53 (default 127.0.0.1) answering A queries from a hosts list, one
+// on UDP <address>:53 answering A queries from a hosts list, one
 // "name address" or "name RCODE" (e.g. SERVFAIL, REFUSED) a line, NXDOMAIN for other names.
-// Usage: DnsServer <hosts file> [address]
+// Usage: DnsServer <hosts file> <address>
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +22,7 @@ namespace Stubs
                 .Select(l => l.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
                 .Where(f => f.Length == 2).GroupBy(f => f[0].TrimEnd('.').ToLowerInvariant())
                 .ToDictionary(g => g.Key, g => g.Select(f => f[1]).ToList());
-            IPEndPoint at = new IPEndPoint(IPAddress.Parse(args.Length > 1 ? args[1] : "127.0.0.1"), 53);
+            IPEndPoint at = new IPEndPoint(IPAddress.Parse(args[1]), 53);
             using (UdpClient u = new UdpClient(at))
             {
                 Console.WriteLine("listening on " + at);
