@@ -1,8 +1,6 @@
 // Stand-in for Windows' ipconfig.exe, the part NetTest uses: /flushdns. There is no resolver
-// cache here to empty, so each flush is recorded in the state folder (dns-flush.log); it prints
-// what Windows prints.
+// cache here to empty; it prints what Windows prints.
 using System;
-using System.IO;
 
 namespace Stubs
 {
@@ -15,7 +13,6 @@ namespace Stubs
                 Console.WriteLine("Error: unrecognized or incomplete command line.");
                 return 1;
             }
-            File.AppendAllText(Path.Combine(State.Dir, "dns-flush.log"), DateTime.Now.ToString("o") + "\n");
             Console.WriteLine();
             Console.WriteLine("Windows IP Configuration");
             Console.WriteLine();
