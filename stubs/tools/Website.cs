@@ -4,7 +4,8 @@
 //                                      SHA-256, the ZeroDrag-Setup-<version>.exe beside it, notes.txt
 //   GET  /zerodrag/files/<name>        a file of the folder
 //   GET  /zerodrag/nvidia-driver.json  the newest NVIDIA driver, from the folder's nvidia-driver.txt
-//                                      (version=, released=yyyy-MM-dd, details= lines)
+//                                      (version=, released=yyyy-MM-dd, details= lines; a line
+//                                      without "=", like its first comment line, is skipped)
 //   POST /zerodrag/activate            every activation is refused (403)
 using System;
 using System.Collections.Generic;
