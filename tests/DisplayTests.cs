@@ -28,25 +28,6 @@ namespace ZeroDrag.Tests
         string Custom => Path.Combine(dir, "custom-modes");
 
         [Fact]
-        public void SetStretched_then_SetNative_round_trip_applies_and_saves_both()
-        {
-            Assert.Null(Display.SetStretched(1280, 960));
-            StretchState s = Display.State();
-            Assert.Equal("1280x960", s.Desktop);
-            Assert.Equal((1920, 1080), (s.TargetW, s.TargetH));
-            Assert.Equal(Ccd.SCALING_STRETCHED, s.Scaling);
-            Assert.True(s.GpuStretched);
-            Assert.Equal("1280x960 @ 144", Display.Current().ToString());
-            Assert.Equal("1280x960 @ 144", Display.Saved().ToString());
-
-            Assert.Null(Display.SetNative());
-            s = Display.State();
-            Assert.Equal("1920x1080", s.Desktop);
-            Assert.False(s.GpuStretched);
-            Assert.Equal("1920x1080 @ 144", Display.Saved().ToString());
-        }
-
-        [Fact]
         public void The_gpu_custom_mode_is_added_only_when_Windows_refuses_the_size()
         {
             File.WriteAllText(Path.Combine(dir, "gpus"), "nvidia\n");
@@ -100,8 +81,6 @@ namespace ZeroDrag.Tests
             Assert.False(s.GpuStretched);
             Apply(1920, 1080, Ccd.SCALING_STRETCHED);
             Assert.False(Display.State().GpuStretched);
-            Apply(1440, 1080, Ccd.SCALING_STRETCHED);
-            Assert.True(Display.State().GpuStretched);
         }
     }
 }

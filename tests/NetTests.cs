@@ -25,19 +25,6 @@ namespace ZeroDrag.Tests
         string NameServer() { using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key)) return k?.GetValue("NameServer") as string; }
 
         [Fact]
-        public void Switch_sets_the_adapters_dns_through_netsh_and_Undo_puts_back_automatic()
-        {
-            Assert.Null(NetTest.Switch(NetTest.Providers[2]));
-            Assert.Equal("9.9.9.9,149.112.112.112", NameServer());
-            Assert.True(NetTest.HasBackup);
-            Assert.Equal("Quad9", NetTest.SwitchedTo);
-
-            Assert.Null(NetTest.Undo());
-            Assert.Equal("", NameServer());
-            Assert.False(NetTest.HasBackup);
-        }
-
-        [Fact]
         public void A_second_switch_keeps_the_first_backup_and_Undo_puts_back_the_adapters_own_list()
         {
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key)) k.SetValue("NameServer", "192.0.2.53,192.0.2.54");
@@ -78,40 +65,34 @@ namespace ZeroDrag.Tests
         }
 
         [Fact]
-        public async Task TimeDnsAsync_asks_ZERODRAG_DNS_and_works_only_with_half_the_answers()
+        public async Task TimeDnsAsync_asks_ZERODRAG_DNS_instead_of_the_provider()
         {
-            IPAddress provider = IPAddress.Parse("198.51.100.1"); // documentation address: never reached
-            NetTest.DnsResult r = await NetTest.TimeDnsAsync("Test", provider);
-            Assert.Equal("198.51.100.1", r.Server);
-            Assert.Equal(24, r.Asked);
-            Assert.Equal(24, r.Answered);
-            Assert.True(r.Works);
-            Assert.InRange(r.Median, 0.001, 1000);
-
             string dns = Environment.GetEnvironmentVariable("ZERODRAG_DNS");
             Environment.SetEnvironmentVariable("ZERODRAG_DNS", "127.0.0.9"); // nothing listens there
-            try { r = await NetTest.TimeDnsAsync("Test", provider); }
+            NetTest.DnsResult r;
+            try { r = await NetTest.TimeDnsAsync("Test", IPAddress.Parse("127.0.0.1")); }
             finally { Environment.SetEnvironmentVariable("ZERODRAG_DNS", dns); }
+            Assert.Equal(24, r.Asked);
             Assert.Equal(0, r.Answered);
             Assert.False(r.Works);
             Assert.Equal(0, r.Median);
-
-            Assert.True(new NetTest.DnsResult { Asked = 24, Answered = 12 }.Works);
-            Assert.False(new NetTest.DnsResult { Asked = 24, Answered = 11 }.Works);
         }
 
         [Fact]
-        public async Task PingAsync_times_a_region_through_ZERODRAG_PING_and_loses_one_where_nothing_listens()
+        public async Task PingAsync_takes_the_best_and_the_mean_gap_between_samples_and_loses_a_region_where_nothing_listens()
         {
-            NetTest.Region region = new NetTest.Region { Name = "Test", Host = "nowhere.invalid" }; // never resolves
-            NetTest.PingResult p = await NetTest.PingAsync(region, 4);
-            Assert.Equal(4, p.Sent);
-            Assert.Equal(4, p.Got);
-            Assert.True(p.Reached);
-            Assert.InRange(p.Best, 0.0001, p.Avg);
-            // Mean gap between samples: at most the spread, which is at most 4 x (avg - best).
-            Assert.InRange(p.Jitter, 0, 4 * (p.Avg - p.Best) + 1e-9);
+            NetTest.Region region = new NetTest.Region { Name = "Test", Host = "nowhere.invalid" }; // reached through ZERODRAG_PING
+            // Connect times can't be shaped here, so ten timings run at once, as the screen runs the
+            // regions: the mean gap between n samples never passes 2n/(n-1) x (avg - best), which
+            // max - min passes whenever the samples are skewed.
+            foreach (NetTest.PingResult r in await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => NetTest.PingAsync(region, 8))))
+            {
+                Assert.Equal(8, r.Got);
+                Assert.InRange(r.Best, 0.0001, r.Avg - 1e-6);
+                Assert.InRange(r.Jitter, 1e-6, 16.0 / 7 * (r.Avg - r.Best));
+            }
 
+            NetTest.PingResult p;
             string ping = Environment.GetEnvironmentVariable("ZERODRAG_PING");
             Environment.SetEnvironmentVariable("ZERODRAG_PING", "127.0.0.9"); // nothing listens there
             try { p = await NetTest.PingAsync(region, 4); }

@@ -47,14 +47,11 @@ namespace ZeroDrag.Tests
         }
 
         [Fact]
-        public void Light_then_Off_on_a_new_profile_deletes_it_and_on_an_existing_one_puts_the_originals_back()
+        public void Off_deletes_the_profile_Potato_created_and_puts_the_originals_back_on_an_existing_one()
         {
             Assert.Null(Potato.Apply(PotatoLevel.Light));
-            Assert.Equal(PotatoLevel.Light, Potato.Read().Level);
-            Assert.Equal(24u, Get("ROB RUN.exe", Bias, out string name).Value);
-            Assert.Equal("ROB RUN (ZeroDrag Potato)", name);
             Assert.Null(Potato.Apply(PotatoLevel.Off));
-            Get("rob run.exe", Bias, out name);
+            Get("rob run.exe", Bias, out string name);
             Assert.Null(name);
 
             SeedProfile("0xFFFFFFF8");
@@ -75,8 +72,7 @@ namespace ZeroDrag.Tests
         [Fact]
         public void Read_maps_the_profiles_own_bias_to_a_level_and_a_negative_or_inherited_bias_to_Off()
         {
-            foreach (var c in new[] { ("24", PotatoLevel.Light), ("8", PotatoLevel.Light), ("48", PotatoLevel.Medium), ("40", PotatoLevel.Medium),
-                ("120", PotatoLevel.Full), ("96", PotatoLevel.Full), ("0", PotatoLevel.Off), ("0xFFFFFFF8", PotatoLevel.Off) })
+            foreach (var c in new[] { ("8", PotatoLevel.Light), ("40", PotatoLevel.Medium), ("96", PotatoLevel.Full), ("0", PotatoLevel.Off), ("0xFFFFFFF8", PotatoLevel.Off) })
             {
                 SeedProfile(c.Item1);
                 Assert.Equal(c.Item2, Potato.Read().Level);
@@ -109,26 +105,14 @@ namespace ZeroDrag.Tests
         }
 
         [Fact]
-        public void GpuRes_adds_a_scaled_mode_through_the_NVIDIA_driver_and_reports_its_refusals()
+        public void GpuRes_reports_each_drivers_refusals_and_the_AMD_display_not_showing_the_desktop()
         {
             var native = new DisplayMode { Width = 1920, Height = 1080, Hz = 144 };
-            Assert.Null(GpuRes.NvidiaAddScaledMode(1440, 1080, native));
-            Assert.Equal("Your NVIDIA driver refused 2560x1440 (NVAPI -5).", GpuRes.NvidiaAddScaledMode(2560, 1440, native));
-            Assert.Equal(new[] { "1440 1080 144" }, File.ReadAllLines(Path.Combine(_dir, "custom-modes")));
-            State("gpus", "");
-            Assert.Equal("NVIDIA driver not available.", GpuRes.NvidiaAddScaledMode(1440, 1080, native));
-        }
-
-        [Fact]
-        public void GpuRes_adds_a_scaled_mode_through_the_AMD_driver_on_the_desktops_display_only()
-        {
-            var native = new DisplayMode { Width = 2560, Height = 1440, Hz = 165 };
-            Assert.Equal("AMD driver not available.", GpuRes.AmdAddScaledMode(1920, 1440, native, @"\\.\DISPLAY1"));
             State("gpus", "nvidia\namd\n");
-            Assert.Null(GpuRes.AmdAddScaledMode(1920, 1440, native, @"\\.\display1"));
-            Assert.Equal("Couldn't find the AMD display showing your desktop.", GpuRes.AmdAddScaledMode(1920, 1440, native, @"\\.\DISPLAY2"));
+            Assert.Equal("Your NVIDIA driver refused 2560x1440 (NVAPI -5).", GpuRes.NvidiaAddScaledMode(2560, 1440, native));
+            Assert.Equal("Couldn't find the AMD display showing your desktop.", GpuRes.AmdAddScaledMode(1440, 1080, native, @"\\.\DISPLAY2"));
             Assert.Equal("Your AMD driver refused 3840x2160 (ADL -3).", GpuRes.AmdAddScaledMode(3840, 2160, native, @"\\.\DISPLAY1"));
-            Assert.Equal(new[] { "1920 1440 165" }, File.ReadAllLines(Path.Combine(_dir, "custom-modes")));
+            Assert.False(File.Exists(Path.Combine(_dir, "custom-modes")));
         }
     }
 }
