@@ -59,21 +59,18 @@ namespace ZeroDrag.Tests
             Set(Guid, "MachineGuid", "6f0c1e1a-3b52-4c1e-9d55-1234567890ab");
             Set(SysMain, "Start", 2);
             SeedGame();
-            using (Registry.LocalMachine.CreateSubKey(Task)) { }
-            try
-            {
-                string r = Run();
-                Assert.DoesNotContain("FAILED", r);
-                Assert.Contains("Windows build 22631,", r);
-                Assert.Contains("Machine id " + MachineId.Compute(), r);
-                Assert.Contains("One-click set now: 5 -> game-mode, game-dvr, sysmain, usb-suspend, telemetry-tasks", r);
-                Assert.Contains("current 1920x1080 @ 144  saved 1920x1080 @ 144", r);
-                Assert.Contains($"installed=True running=False file={Settings}", r);
-                Assert.Contains("resolution=1920x1080 competitive=False backup=False", r);
-                Assert.Contains("synthetic: 194.6 avg, 50.0 1% low, 50.0 0.1% low, 1000 frames", r);
-                Assert.Contains("AUTOSTART task set: True", r);
-            }
-            finally { Registry.LocalMachine.DeleteSubKeyTree(Task, false); }
+            using (Registry.LocalMachine.CreateSubKey(Task)) { } // under Nt: removed with it
+            string r = Run();
+            Assert.DoesNotContain("FAILED", r);
+            Assert.Contains("Windows build 22631,", r);
+            Assert.Contains("Machine id " + MachineId.Compute(), r);
+            Assert.Contains("One-click set now: 5 -> game-mode, game-dvr, sysmain, usb-suspend, telemetry-tasks", r);
+            Assert.Contains("current 1920x1080 @ 144  saved 1920x1080 @ 144", r);
+            Assert.Contains($"installed=True running=False file={Settings}", r);
+            Assert.Contains("resolution=1920x1080 competitive=False backup=False", r);
+            Assert.Contains("startup apps: 0", r);
+            Assert.Contains("synthetic: 194.6 avg, 50.0 1% low, 50.0 0.1% low, 1000 frames", r);
+            Assert.Contains("AUTOSTART task set: True", r);
         }
 
         [Fact]
