@@ -86,7 +86,12 @@ namespace ZeroDrag.Tests
         [Fact]
         public void Nettest_pings_every_region_times_every_provider_and_dry_runs_a_switch_and_Dnslive_switches_and_undoes()
         {
+            // The user's real backup from an earlier switch outlives the dry-run undo.
+            JsonFile.Save("dns-backup.json", new NetTest.DnsBackup { SwitchedTo = "Quad9", Adapters = { new NetTest.AdapterDns { Id = NetTest.InternetAdapters().First().Id, V4 = "192.0.2.53", V6 = "" } } });
             string r = Run("--nettest");
+            Assert.Contains("address=192.0.2.53 register=primary", r);
+            Assert.Equal("192.0.2.53", JsonFile.Load<NetTest.DnsBackup>("dns-backup.json").Adapters.Single().V4);
+            File.Delete(Path.Combine(Paths.Folder, "dns-backup.json"));
             foreach (NetTest.Region g in NetTest.Regions) Assert.Matches($@"ping {g.Name} +avg +\d+\.\d ms .* lost 0% \(8/8\)", r);
             foreach (NetTest.DnsChoice c in NetTest.Providers) Assert.Matches($@"dns  {c.Name} +{c.V4[0]} .*answered 24/24  works=True", r);
             Assert.Contains("switch to Cloudflare (dry run) -> OK", r);

@@ -369,8 +369,9 @@ namespace ZeroDrag.Core
                 Log.Info("DNS undo: " + d.Name + " -> " + (d.V4 == "" ? "automatic" : d.V4) + " " + (err ?? "OK"));
             }
             Flush();
-            // On any failure the backup is kept so Undo can be tried again.
-            if (err == null) JsonFile.Save(BackupFile, new DnsBackup()); // only once it actually worked
+            // On any failure the backup is kept so Undo can be tried again; a dry run keeps it too,
+            // as in Switch.
+            if (err == null && DryRun == null) JsonFile.Save(BackupFile, new DnsBackup()); // only once it actually worked
             return err;
         }
 

@@ -265,6 +265,7 @@ namespace ZeroDrag.Native
         }
 
         [DllImport("atiadlxx.dll")] private static extern int ADL_Main_Control_Create(AllocCallback callback, int enumConnectedAdapters);
+        [DllImport("atiadlxx.dll")] private static extern int ADL_Main_Control_Destroy();
         [DllImport("atiadlxx.dll")] private static extern int ADL_Adapter_NumberOfAdapters_Get(ref int count);
         [DllImport("atiadlxx.dll")] private static extern int ADL_Adapter_AdapterInfo_Get(IntPtr info, int size);
         [DllImport("atiadlxx.dll")] private static extern int ADL_Display_DisplayInfo_Get(int adapterIndex, ref int numDisplays, out IntPtr info, int forceDetect);
@@ -279,16 +280,18 @@ namespace ZeroDrag.Native
 
         public static bool HasAmd
         {
-            get { try { return ADL_Main_Control_Create(Alloc, 1) == 0; } catch { return false; } }
+            get { try { if (ADL_Main_Control_Create(Alloc, 1) != 0) return false; ADL_Main_Control_Destroy(); return true; } catch { return false; } }
         }
 
         public static string AmdAddScaledMode(int w, int h, DisplayMode native, string gdiName)
         {
+            bool created = false;
             try
             {
                 // Creating the ADL context again on each call means the method does not depend on
-                // HasAmd being read first.
+                // HasAmd being read first; it is destroyed again on the way out.
                 if (ADL_Main_Control_Create(Alloc, 1) != 0) return "AMD driver not available.";
+                created = true;
 
                 int count = 0;
                 if (ADL_Adapter_NumberOfAdapters_Get(ref count) != 0 || count <= 0)
@@ -360,6 +363,7 @@ namespace ZeroDrag.Native
             catch (DllNotFoundException) { return "AMD driver not available."; }
             catch (EntryPointNotFoundException) { return "This AMD driver doesn't support custom resolutions."; }
             catch (Exception ex) { Log.Error("AMD custom res", ex); return "AMD custom resolution failed: " + ex.Message; }
+            finally { if (created) ADL_Main_Control_Destroy(); }
         }
     }
 }

@@ -74,7 +74,7 @@ namespace ZeroDrag.Native
             r = Fn<CreateSessionFn>(ID_CreateSession)(out _session);
             if (r != OK) throw new InvalidOperationException("NVIDIA driver session failed (" + r + ").");
             r = Fn<SessionFn>(ID_LoadSettings)(_session);
-            if (r != OK) throw new InvalidOperationException("Couldn't load NVIDIA driver settings (" + r + ").");
+            if (r != OK) { Dispose(); throw new InvalidOperationException("Couldn't load NVIDIA driver settings (" + r + ")."); }
         }
 
         public void Dispose()

@@ -38,6 +38,13 @@ int ADL_Main_Control_Create(AllocFn callback, int enumConnectedAdapters)
     return alloc_cb ? ADL_OK : ADL_ERR;
 }
 
+int ADL_Main_Control_Destroy(void)
+{
+    if (!alloc_cb) return ADL_ERR_NOT_INIT;
+    alloc_cb = NULL;
+    return ADL_OK;
+}
+
 int ADL_Adapter_NumberOfAdapters_Get(int *count)
 {
     if (!alloc_cb) return ADL_ERR_NOT_INIT;
