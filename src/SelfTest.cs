@@ -1,4 +1,3 @@
-#nullable disable
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -385,7 +384,7 @@ internal static class SelfTest
 		// before any report is written.
 		try
 		{
-			Line($"ZeroDrag {"1.3.0"} self-test  {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
+			Line($"ZeroDrag {AppConfig.Version} self-test  {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
 			Line($"Windows build {Win32.WindowsBuild}, admin={new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)}, laptop={Catalog.IsLaptop}");
 			Line("Machine id " + MachineId.Compute());
 			TweakEngine engine = new TweakEngine();

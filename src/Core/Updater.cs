@@ -31,7 +31,7 @@ namespace ZeroDrag.Core
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
         static Updater()
         {
-            Http.DefaultRequestHeaders.UserAgent.ParseAdd("ZeroDrag/1.3.0");
+            Http.DefaultRequestHeaders.UserAgent.ParseAdd("ZeroDrag/" + AppConfig.Version);
         }
 
         public static string CurrentExe
@@ -44,7 +44,7 @@ namespace ZeroDrag.Core
             {
                 // The tick count makes each URL unique, so no cache in between serves an old
                 // version file.
-                string json = await Http.GetStringAsync(ZeroDrag.Licensing.AppConfig.Website + "/zerodrag/version.json?t=" + DateTime.UtcNow.Ticks);
+                string json = await Http.GetStringAsync(AppConfig.Website + "/zerodrag/version.json?t=" + DateTime.UtcNow.Ticks);
                 var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
                 var d = ser.Deserialize<Dictionary<string, object>>(json);
                 var u = new UpdateInfo
@@ -61,7 +61,7 @@ namespace ZeroDrag.Core
                 Version have, now;
                 // Only a strictly higher, parseable version counts as newer. "1.3" against "1.3.0"
                 // is not newer, and an unparseable string is never newer.
-                u.Newer = Version.TryParse(u.Version, out have) && Version.TryParse("1.3.0", out now) && have > now;
+                u.Newer = Version.TryParse(u.Version, out have) && Version.TryParse(AppConfig.Version, out now) && have > now;
                 return u;
             }
             catch (Exception ex) { Log.Error("Update check failed", ex); return null; }
@@ -80,9 +80,9 @@ namespace ZeroDrag.Core
         {
             // A path starting with "/" is made absolute against the website. Any other value must
             // already be a full address.
-            string url = u.Url.StartsWith("/") ? ZeroDrag.Licensing.AppConfig.Website + u.Url : u.Url;
+            string url = u.Url.StartsWith("/") ? AppConfig.Website + u.Url : u.Url;
             // The trailing "/" makes a host that merely starts with the same text fail this check.
-            if (!url.StartsWith(ZeroDrag.Licensing.AppConfig.Website + "/", StringComparison.OrdinalIgnoreCase))
+            if (!url.StartsWith(AppConfig.Website + "/", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Update link isn't on the Solbenor Tools website.");
 
             byte[] blob = await Http.GetByteArrayAsync(url);
@@ -129,8 +129,8 @@ namespace ZeroDrag.Core
 
         public static async Task<string> DownloadInstallerAsync(UpdateInfo u)
         {
-            string url = u.InstallerUrl.StartsWith("/") ? ZeroDrag.Licensing.AppConfig.Website + u.InstallerUrl : u.InstallerUrl;
-            if (!url.StartsWith(ZeroDrag.Licensing.AppConfig.Website + "/", StringComparison.OrdinalIgnoreCase))
+            string url = u.InstallerUrl.StartsWith("/") ? AppConfig.Website + u.InstallerUrl : u.InstallerUrl;
+            if (!url.StartsWith(AppConfig.Website + "/", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Installer link isn't on the Solbenor Tools website.");
 
             byte[] blob = await Http.GetByteArrayAsync(url);
@@ -204,7 +204,7 @@ namespace ZeroDrag.Core
         {
             // The marker's write time, not its text, is what ShouldMove compares against the 20
             // hours.
-            try { System.IO.Directory.CreateDirectory(Path.GetDirectoryName(MoveMarker)); File.WriteAllText(MoveMarker, DateTime.UtcNow.ToString("o")); }
+            try { Directory.CreateDirectory(Path.GetDirectoryName(MoveMarker)); File.WriteAllText(MoveMarker, DateTime.UtcNow.ToString("o")); }
             catch { }
         }
 
