@@ -190,20 +190,20 @@ internal static class SelfTest
 						pname = "ROB RUN (ZeroDrag Potato)";
 					}
 					Line("profile: " + pname);
-					Line($"driver-controlled off -> {s.SetDword(h, 0x00638E8F, 0)}");
-					Line($"bias {bias} -> {s.SetDword(h, 0x00738E8F, bias)}");
-					Line(trss ? $"transparency SS replay-all -> {s.SetDword(h, 0x10D48A85, 8)}"
-						: $"transparency SS reset -> {s.ResetSetting(h, 0x10D48A85)}");
+					Line($"driver-controlled off -> {s.SetDword(h, NvDrs.AUTO_LODBIASADJUST_ID, 0)}");
+					Line($"bias {bias} -> {s.SetDword(h, NvDrs.LODBIASADJUST_ID, bias)}");
+					Line(trss ? $"transparency SS replay-all -> {s.SetDword(h, NvDrs.AA_MODE_REPLAY_ID, NvDrs.AA_MODE_REPLAY_MODE_ALL)}"
+						: $"transparency SS reset -> {s.ResetSetting(h, NvDrs.AA_MODE_REPLAY_ID)}");
 					// Driver-level filtering: aniso mode "user", aniso level
 					// off, quality "high performance", power "prefer maximum
 					// performance", vsync off.
 					if (args.Contains("--nvfilter"))
 					{
-						Line($"aniso mode user -> {s.SetDword(h, 0x10D2BB16, 1)}");
-						Line($"aniso level off/linear -> {s.SetDword(h, 0x101E61A9, 1)}");
-						Line($"quality high performance -> {s.SetDword(h, 0x00CE2691, 20)}");
-						Line($"power max -> {s.SetDword(h, 0x1057EB71, 1)}");
-						Line($"vsync off -> {s.SetDword(h, 0x00A879CF, 0x08416747)}");
+						Line($"aniso mode user -> {s.SetDword(h, NvDrs.ANISO_MODE_SELECTOR_ID, 1)}");
+						Line($"aniso level off/linear -> {s.SetDword(h, NvDrs.ANISO_MODE_LEVEL_ID, 1)}");
+						Line($"quality high performance -> {s.SetDword(h, NvDrs.QUALITY_ENHANCEMENTS_ID, 20)}");
+						Line($"power max -> {s.SetDword(h, NvDrs.PREFERRED_PSTATE_ID, 1)}");
+						Line($"vsync off -> {s.SetDword(h, NvDrs.VSYNCMODE_ID, 0x08416747)}");
 					}
 					// Driver's GPU frame-rate limiter (0 = remove the override).
 					int nc = Array.IndexOf(args, "--nvcap");
@@ -226,7 +226,7 @@ internal static class SelfTest
 				// Value is logged even when the setting was not found, so a missing setting and a
 				// real value of zero look alike here.
 				Line(cp == IntPtr.Zero ? $"now: no profile for {cexe}"
-					: $"now: {cpn}: bias={check.GetDword(cp, 0x00738E8F).Value} auto={check.GetDword(cp, 0x00638E8F).Value} trss={check.GetDword(cp, 0x10D48A85).Value}");
+					: $"now: {cpn}: bias={check.GetDword(cp, NvDrs.LODBIASADJUST_ID).Value} auto={check.GetDword(cp, NvDrs.AUTO_LODBIASADJUST_ID).Value} trss={check.GetDword(cp, NvDrs.AA_MODE_REPLAY_ID).Value}");
 			}
 			File.WriteAllText(outFile, report.ToString());
 			return;
@@ -245,7 +245,7 @@ internal static class SelfTest
 				{
 					// The same setting ids that --nvpotato may write. Keep the two lists in step,
 					// or a leftover setting survives the clean.
-					foreach (uint id in new uint[] { 0x00638E8F, 0x00738E8F, 0x10D48A85, 0x10D2BB16, 0x101E61A9, 0x00CE2691, 0x1057EB71, 0x00A879CF, 0x10835002 })
+					foreach (uint id in new uint[] { NvDrs.AUTO_LODBIASADJUST_ID, NvDrs.LODBIASADJUST_ID, NvDrs.AA_MODE_REPLAY_ID, NvDrs.ANISO_MODE_SELECTOR_ID, NvDrs.ANISO_MODE_LEVEL_ID, NvDrs.QUALITY_ENHANCEMENTS_ID, NvDrs.PREFERRED_PSTATE_ID, NvDrs.VSYNCMODE_ID, 0x10835002 })
 					{
 						NvDrs.Dword v = s.GetDword(h, id);
 						// Only settings the user set on this profile are reset. Predefined or
@@ -293,19 +293,19 @@ internal static class SelfTest
 					// The probe profile is created in this session only. Since Save is never
 					// called, it disappears when the session is disposed.
 					if (p == IntPtr.Zero) { p = drs.CreateProfileForApp("ZeroDrag probe (not saved)", "zerodrag-probe-test.exe", "probe"); Line("created in-memory profile: " + drs.ProfileName(p)); nint back = drs.FindProfileForApp("zerodrag-probe-test.exe", out string bname); Line("find app again: " + (back == IntPtr.Zero ? "none" : bname)); }
-					foreach (uint id in new uint[] { 0x00638E8F, 0x00738E8F, 0x10D48A85 })
+					foreach (uint id in new uint[] { NvDrs.AUTO_LODBIASADJUST_ID, NvDrs.LODBIASADJUST_ID, NvDrs.AA_MODE_REPLAY_ID })
 					{
 						NvDrs.Dword v = drs.GetDword(p, id);
 						Line($"  before 0x{id:X8}: found={v.Found} value={v.Value} (0x{v.Value:X}) location={v.Location} predefined={v.IsPredefined}");
 					}
 					// Do NOT call SaveSettings: this session is discarded.
-					Line($"  set auto=0 -> {drs.SetDword(p, 0x00638E8F, 0)}  set bias=24 -> {drs.SetDword(p, 0x00738E8F, 24)}");
-					foreach (uint id in new uint[] { 0x00638E8F, 0x00738E8F })
+					Line($"  set auto=0 -> {drs.SetDword(p, NvDrs.AUTO_LODBIASADJUST_ID, 0)}  set bias=24 -> {drs.SetDword(p, NvDrs.LODBIASADJUST_ID, 24)}");
+					foreach (uint id in new uint[] { NvDrs.AUTO_LODBIASADJUST_ID, NvDrs.LODBIASADJUST_ID })
 					{
 						NvDrs.Dword v = drs.GetDword(p, id);
 						Line($"  after  0x{id:X8}: found={v.Found} value={v.Value} location={v.Location} predefined={v.IsPredefined} userSetHere={v.UserSetHere}");
 					}
-					Line($"  reset bias -> {drs.ResetSetting(p, 0x00738E8F)}; now {drs.GetDword(p, 0x00738E8F).Value}");
+					Line($"  reset bias -> {drs.ResetSetting(p, NvDrs.LODBIASADJUST_ID)}; now {drs.GetDword(p, NvDrs.LODBIASADJUST_ID).Value}");
 					Line("session closed without saving");
 				}
 				// Reading the level must not have changed anything.
@@ -347,8 +347,8 @@ internal static class SelfTest
 					uint mi = clone[pp].source.modeInfoIdx;
 					cm[mi].sourceMode.width = (uint)w;
 					cm[mi].sourceMode.height = (uint)h;
-					clone[pp].target.scaling = 3;
-					int vr = Ccd.Set(clone, cm, 0x60);
+					clone[pp].target.scaling = Ccd.SCALING_STRETCHED;
+					int vr = Ccd.Set(clone, cm, Ccd.SDC_USE_SUPPLIED_DISPLAY_CONFIG | Ccd.SDC_VALIDATE);
 					Line($"validate {w}x{h} stretched on current target: {vr}");
 				}
 			}

@@ -31,7 +31,7 @@ namespace ZeroDrag.Core
         /// Setting ids are written to the backup as eight hex digits, the same form Off looks them
         /// up by.
         /// </summary>
-        const uint LodBias = 0x00738E8F;
+        const uint LodBias = Native.NvDrs.LODBIASADJUST_ID;
         static string Target => RobRun.ExePath ?? Exe;
 
         public static readonly string[] Names = { "Off", "Light", "Medium", "Full potato" };
@@ -49,13 +49,13 @@ namespace ZeroDrag.Core
         // captured before the first write and put back on Off.
         static readonly KeyValuePair<uint, uint>[] Extras =
         {
-            new KeyValuePair<uint, uint>(0x00638E8F, 0),
-            new KeyValuePair<uint, uint>(0x10D48A85, 8),
-            new KeyValuePair<uint, uint>(0x10D2BB16, 1),
-            new KeyValuePair<uint, uint>(0x101E61A9, 1),
-            new KeyValuePair<uint, uint>(0x00CE2691, 20),
-            new KeyValuePair<uint, uint>(0x1057EB71, 1),
-            new KeyValuePair<uint, uint>(0x00A879CF, 0x08416747),
+            new KeyValuePair<uint, uint>(Native.NvDrs.AUTO_LODBIASADJUST_ID, 0),
+            new KeyValuePair<uint, uint>(Native.NvDrs.AA_MODE_REPLAY_ID, Native.NvDrs.AA_MODE_REPLAY_MODE_ALL),
+            new KeyValuePair<uint, uint>(Native.NvDrs.ANISO_MODE_SELECTOR_ID, 1),
+            new KeyValuePair<uint, uint>(Native.NvDrs.ANISO_MODE_LEVEL_ID, 1),
+            new KeyValuePair<uint, uint>(Native.NvDrs.QUALITY_ENHANCEMENTS_ID, 20),
+            new KeyValuePair<uint, uint>(Native.NvDrs.PREFERRED_PSTATE_ID, 1),
+            new KeyValuePair<uint, uint>(Native.NvDrs.VSYNCMODE_ID, 0x08416747),
         };
         static readonly uint[] AllIds = Extras.Select(e => e.Key).Concat(new[] { LodBias }).ToArray();
 

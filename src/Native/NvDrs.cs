@@ -11,20 +11,20 @@ namespace ZeroDrag.Native
         /// Function IDs passed to nvapi_QueryInterface; each resolves to one DRS entry point, and
         /// Fn throws when this driver doesn't export it.
         /// </summary>
-        const uint ID_Initialize = 22079528, ID_CreateSession = 110417198, ID_DestroySession = 3671707640;
-        const uint ID_LoadSettings = 928890219, ID_SaveSettings = 4240211476;
-        const uint ID_CreateProfile = 3424084072, ID_DeleteProfile = 386478598, ID_GetProfileInfo = 1640853462, ID_FindProfileByName = 2118818315;
-        const uint ID_CreateApplication = 1128770014, ID_FindApplicationByName = 4008011442;
-        const uint ID_SetSetting = 1467863554, ID_GetSetting = 1941930808, ID_DeleteProfileSetting = 3835847522;
+        const uint ID_Initialize = 0x0150E828, ID_CreateSession = 0x0694D52E, ID_DestroySession = 0xDAD9CFF8;
+        const uint ID_LoadSettings = 0x375DBD6B, ID_SaveSettings = 0xFCBC7E14;
+        const uint ID_CreateProfile = 0xCC176068, ID_DeleteProfile = 0x17093206, ID_GetProfileInfo = 0x61CD6FD6, ID_FindProfileByName = 0x7E4A9A0B;
+        const uint ID_CreateApplication = 0x4347A9DE, ID_FindApplicationByName = 0xEEE566B2;
+        const uint ID_SetSetting = 0x577DD202, ID_GetSetting = 0x73BF8338, ID_DeleteProfileSetting = 0xE4A26362;
 
-        public const uint LODBIASADJUST_ID = 7573135;
-        public const uint AUTO_LODBIASADJUST_ID = 6524559;
-        public const uint AA_MODE_REPLAY_ID = 282364549;
+        public const uint LODBIASADJUST_ID = 0x00738E8F;
+        public const uint AUTO_LODBIASADJUST_ID = 0x00638E8F;
+        public const uint AA_MODE_REPLAY_ID = 0x10D48A85;
         public const uint AA_MODE_REPLAY_MODE_ALL = 8;
-        public const uint ANISO_MODE_SELECTOR_ID = 282245910;
-        public const uint ANISO_MODE_LEVEL_ID = 270426537;
+        public const uint ANISO_MODE_SELECTOR_ID = 0x10D2BB16;
+        public const uint ANISO_MODE_LEVEL_ID = 0x101E61A9;
         public const uint QUALITY_ENHANCEMENTS_ID = 0x00CE2691;
-        public const uint PREFERRED_PSTATE_ID = 274197361;
+        public const uint PREFERRED_PSTATE_ID = 0x1057EB71;
         public const uint VSYNCMODE_ID = 0x00A879CF;
         const int Str = 4096;
         /// <summary>
@@ -174,7 +174,7 @@ namespace ZeroDrag.Native
                 Marshal.WriteInt32(app, 0, (int)Ver(AppSize, 1));
                 // Exe name goes at AppName's offset, 8, behind the version word and a 4-byte
                 // field.
-                PutString(app, 8, exe);
+                PutString(app, AppName, exe);
                 PutString(app, AppFriendly, friendly);
                 r = Fn<CreateAppFn>(ID_CreateApplication)(_session, profile, app);
                 // Removes the new profile so a failed app link leaves no empty profile behind; the
