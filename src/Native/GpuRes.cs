@@ -264,13 +264,13 @@ namespace ZeroDrag.Native
             public int iRefreshRate;
         }
 
-        [DllImport("atiadlxx.dll")] private static extern int ADL_Main_Control_Create(AllocCallback callback, int enumConnectedAdapters);
-        [DllImport("atiadlxx.dll")] private static extern int ADL_Main_Control_Destroy();
-        [DllImport("atiadlxx.dll")] private static extern int ADL_Adapter_NumberOfAdapters_Get(ref int count);
-        [DllImport("atiadlxx.dll")] private static extern int ADL_Adapter_AdapterInfo_Get(IntPtr info, int size);
-        [DllImport("atiadlxx.dll")] private static extern int ADL_Display_DisplayInfo_Get(int adapterIndex, ref int numDisplays, out IntPtr info, int forceDetect);
-        [DllImport("atiadlxx.dll")] private static extern int ADL_Display_CustomizedMode_Validate(int adapterIndex, ADLDisplayID displayID, ADLCustomMode mode, ref int valid);
-        [DllImport("atiadlxx.dll")] private static extern int ADL_Display_CustomizedMode_Add(int adapterIndex, ADLDisplayID displayID, ADLCustomMode mode);
+        [DllImport(Adl)] private static extern int ADL_Main_Control_Create(AllocCallback callback, int enumConnectedAdapters);
+        [DllImport(Adl)] private static extern int ADL_Main_Control_Destroy();
+        [DllImport(Adl)] private static extern int ADL_Adapter_NumberOfAdapters_Get(ref int count);
+        [DllImport(Adl)] private static extern int ADL_Adapter_AdapterInfo_Get(IntPtr info, int size);
+        [DllImport(Adl)] private static extern int ADL_Display_DisplayInfo_Get(int adapterIndex, ref int numDisplays, out IntPtr info, int forceDetect);
+        [DllImport(Adl)] private static extern int ADL_Display_CustomizedMode_Validate(int adapterIndex, ADLDisplayID displayID, ADLCustomMode mode, ref int valid);
+        [DllImport(Adl)] private static extern int ADL_Display_CustomizedMode_Add(int adapterIndex, ADLDisplayID displayID, ADLCustomMode mode);
 
         /// <summary>
         /// The delegate is kept in a static field so the garbage collector cannot collect it while
