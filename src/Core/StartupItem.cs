@@ -1,5 +1,3 @@
-using System;
-
 namespace ZeroDrag.Core
 {
     public sealed class StartupItem

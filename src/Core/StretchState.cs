@@ -1,5 +1,3 @@
-using System;
-
 namespace ZeroDrag.Core
 {
     // The primary display path as Windows' display config reports it. Desktop is "WxH".

@@ -1,5 +1,3 @@
-using System;
-
 namespace ZeroDrag.Core.Tweaks
 {
     public enum StepState { Running, Done, Failed, Skipped, Same }

@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq.Expressions;
-using System.Runtime.CompilerServices;
-using Microsoft.CSharp.RuntimeBinder;
-using Microsoft.Win32;
 
 namespace ZeroDrag.Core.Tweaks
 {

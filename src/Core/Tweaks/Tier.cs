@@ -1,5 +1,3 @@
-using System;
-
 namespace ZeroDrag.Core.Tweaks
 {
     public enum Tier { Safe, Danger }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZeroDrag.Core;
 
 namespace ZeroDrag.Core.Tweaks
 {
@@ -294,7 +293,6 @@ namespace ZeroDrag.Core.Tweaks
 
     public sealed class Bag : Dictionary<string, string>
     {
-        public Bag() { }
     }
 
     public abstract class Op
