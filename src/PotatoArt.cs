@@ -71,26 +71,25 @@ namespace ZeroDrag
                 double fib = Fbm(x / 3.0, y / 3.0, 2, 23);
                 double ring = Math.Abs(Fbm(x / 22.0, y / 22.0, 3, 37) - 0.5); // sparse growth rings
                 double swirl = Fbm(x / 40.0, y / 40.0, 3, 51);
-                double a = Lerp(78, 158, big), g = Lerp(72, 146, big), b = Lerp(64, 128, big);
+                double r = Lerp(78, 158, big), g = Lerp(72, 146, big), b = Lerp(64, 128, big);
                 double grain = 0.6 + 0.8 * fib;
-                a *= grain; g *= grain; b *= grain;
+                r *= grain; g *= grain; b *= grain;
                 // Only rings within 0.012 of the midpoint darken, scaled by 0.45 at the centre up
                 // to 0.81 at the edge.
-                if (ring < 0.012) { double d = 0.45 + ring * 30.0; a *= d; g *= d; b *= d; } // the rare darker ring
+                if (ring < 0.012) { double d = 0.45 + ring * 30.0; r *= d; g *= d; b *= d; } // the rare darker ring
                 if (swirl > 0.57) // a sap lens
                 {
                     double wn = Math.Min(1, 0.25 + 1.1 * Fbm(x / 2.2, y / 5.0, 2, 77) * (0.6 + 0.4 * Math.Sin(x * 1.3 + y * 0.4)));
                     // The blend weight ramps from 0 at swirl 0.57 to full at about 0.68, so lens
                     // edges fade in.
                     double m = Math.Min(1, (swirl - 0.57) * 9.0);
-                    a = Lerp(a, Lerp(30, 120, wn), m);
+                    r = Lerp(r, Lerp(30, 120, wn), m);
                     g = Lerp(g, Lerp(70, 190, wn), m); // greener than the board
                     b = Lerp(b, Lerp(28, 70, wn), m);
                 }
                 int i = (y * N + x) * 4;
-                // Bgra32 byte order: b goes to byte 0, and a is written to byte 2, the red
-                // channel.
-                _px[i] = Clamp(b); _px[i + 1] = Clamp(g); _px[i + 2] = Clamp(a); _px[i + 3] = 255;
+                // Bgra32 byte order: b goes to byte 0, and r to byte 2.
+                _px[i] = Clamp(b); _px[i + 1] = Clamp(g); _px[i + 2] = Clamp(r); _px[i + 3] = 255;
             }
             var bs = BitmapSource.Create(N, N, 96, 96, PixelFormats.Bgra32, null, _px, N * 4);
             bs.Freeze();
