@@ -87,7 +87,7 @@ internal static class SelfTest
 			foreach (GpuDriver g in DriverCheck.Gpus())
 				Line($"gpu {g.Vendor} '{g.Name}' raw={g.RawVersion} version={g.Version} date={g.Date:yyyy-MM-dd} legacy={g.Legacy}");
 			Line("conversions: 32.0.16.2124 -> " + DriverCheck.NvidiaVersion("32.0.16.2124") +
-				", 32.0.15.6614 -> " + DriverCheck.NvidiaVersion("31.0.15.6614") +
+				", 32.0.15.6614 -> " + DriverCheck.NvidiaVersion("32.0.15.6614") +
 				", 32.0.15.8180 -> " + DriverCheck.NvidiaVersion("32.0.15.8180") +
 				", 30.0.14.7212 -> " + DriverCheck.NvidiaVersion("30.0.14.7212"));
 			foreach (string nm in new[] { "NVIDIA GeForce RTX 5050", "NVIDIA GeForce GTX 1660 SUPER", "NVIDIA GeForce GTX 1080 Ti", "NVIDIA GeForce GTX 970", "NVIDIA GeForce MX450", "NVIDIA GeForce MX350", "NVIDIA RTX A2000", "NVIDIA T1000", "NVIDIA GeForce RTX 4060 Laptop GPU" })
@@ -255,17 +255,16 @@ internal static class SelfTest
 					Line($"save -> {s.Save()}");
 				}
 			}
-			PotatoBackup eb = new PotatoBackup();
 			// Saving a fresh, empty backup overwrites whatever potato.json held, so a later
 			// restore has nothing to put back.
-			JsonFile.Save("potato.json", eb);
+			JsonFile.Save("potato.json", new PotatoBackup());
 		}
-		int poti2 = Array.IndexOf(args, "--potatoset");
-		if (poti2 >= 0 && poti2 + 1 < args.Length)
+		int seti = Array.IndexOf(args, "--potatoset");
+		if (seti >= 0 && seti + 1 < args.Length)
 		{
 			// Apply a potato level on the real machine and log what the driver
 			// reports before/after.
-			PotatoLevel level = (PotatoLevel)int.Parse(args[poti2 + 1]);
+			PotatoLevel level = (PotatoLevel)int.Parse(args[seti + 1]);
 			Line($"before: {Potato.Read().Level}");
 			string err = Potato.Apply(level);
 			// The state is read straight after Apply, before anything is logged, so "after"
@@ -402,8 +401,8 @@ internal static class SelfTest
 			Line($"One-click set now: {engine.OneClickSet().Count} -> {string.Join(", ", engine.OneClickSet().Select(t => t.Id))}");
 			Line("\nDISPLAY");
 			Line($"  current {Display.Current()}  saved {Display.Saved()}");
-			List<DisplayMode> modesL = Display.Modes();
-			Line($"  {modesL.Count} modes; 1440x1080 max {Display.MaxHz(1440, 1080)} Hz; 1280x1080 max {Display.MaxHz(1280, 1080)} Hz");
+			List<DisplayMode> modes = Display.Modes();
+			Line($"  {modes.Count} modes; 1440x1080 max {Display.MaxHz(1440, 1080)} Hz; 1280x1080 max {Display.MaxHz(1280, 1080)} Hz");
 			Line("\nROB RUN");
 			Line($"  installed={RobRun.IsInstalled} running={RobRun.IsRunning} file={RobRun.SettingsFile}");
 			Line($"  resolution={RobRun.CurrentResolution()} competitive={RobRun.IsCompetitive()} backup={RobRun.HasBackup}");

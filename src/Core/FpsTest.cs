@@ -10,8 +10,8 @@ namespace ZeroDrag.Core
     {
         // A frame-time CSV (a FrameTime column in ms). The average is the mean of each frame's fps;
         // the 1% and 0.1% lows are the fps of the slowest 1% and 0.1% of frames (at least one), from
-        // their mean frame time. A file without
-        // a FrameTime column or without frames gives all zeros, which the caller shows as is.
+        // their mean frame time. A file without a FrameTime column or without frames gives all zeros,
+        // which the caller shows as is.
         public static FpsResult Analyze(string csvPath)
         {
             List<double> ms = new List<double>();

@@ -79,7 +79,7 @@ namespace ZeroDrag.Core
                     return new Status
                     {
                         Level = i > 0 ? (PotatoLevel)i : s.Value >= 96 ? PotatoLevel.Full : s.Value >= 40 ? PotatoLevel.Medium : PotatoLevel.Light,
-                        Detail = "NVIDIA profile \"" + name + "\", texture LOD bias " + "+" + ((int)s.Value / 8.0).ToString("0.##", CultureInfo.InvariantCulture),
+                        Detail = "NVIDIA profile \"" + name + "\", texture LOD bias +" + (s.Value / 8.0).ToString("0.##", CultureInfo.InvariantCulture),
                     };
                 }
             }
