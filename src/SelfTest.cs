@@ -167,8 +167,6 @@ internal static class SelfTest
 				{
 					uint bias = uint.Parse(args[poti + 1]);
 					bool trss = poti + 2 < args.Length && args[poti + 2] == "1";
-					// With --nvpath, remove the profile ZeroDrag created earlier
-					// and use the driver's profile for that exe instead.
 					int npath = Array.IndexOf(args, "--nvpath");
 					// With --nvpath, ZeroDrag's own profile is dropped first, so the settings
 					// below land on the driver's profile for that exe and not in two places.
@@ -185,7 +183,6 @@ internal static class SelfTest
 					// return it.
 					if (h == IntPtr.Zero)
 					{
-						// No profile carries the app name: create one and add it.
 						h = s.CreateProfileForApp("ROB RUN (ZeroDrag Potato)", "rob run.exe", "ROB RUN");
 						pname = "ROB RUN (ZeroDrag Potato)";
 					}

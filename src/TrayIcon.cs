@@ -60,7 +60,6 @@ namespace ZeroDrag
 
         public void SetStatus(string text, bool boostOn)
         {
-            // NotifyIcon.Text is limited to 63 characters
             string t = "ZeroDrag · " + text;
             // The tooltip text must stay within 63 characters, so longer status text is cut to 63
             // rather than passed through.
